@@ -11,7 +11,6 @@ using CUCoreLib.Registries;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.Tilemaps;
-using Utils = global::Utils;
 using Random = UnityEngine.Random;
 
 namespace Custom_Structures
@@ -1576,7 +1575,7 @@ namespace Custom_Structures
             TryApplyContainerFillRows(def, obj, pos);
             TryApplyLootboxDropRows(def, obj);
             StructureSignalRuntime.TryAttachNode(obj, def.CustomProperties, def.ItemID);
-            StructureSignalRuntime.TrySetPumpOutputToNearestPipe(obj, forceReevaluate: false);
+            StructureSignalRuntime.TrySetPumpOutputToNearestPipe(obj, forcePipeCacheRefresh: false);
             StructureTriggerRuntime.RecordSpawned(placementInstanceId, def, obj);
             // Register the root and, for containers, each child item.
             MoreStructuresMpCompat.RegisterSpawnedObject(obj);

@@ -1,0 +1,18 @@
+// Stand-in for Unity's Application: the persistent-data folder, which the start sets.
+using System.IO;
+
+namespace UnityEngine
+{
+    public static class Application
+    {
+        private static string _persistentDataPath = Path.Combine(Directory.GetCurrentDirectory(), "PersistentData");
+
+        public static string persistentDataPath => _persistentDataPath;
+
+        public static void StandInSetPersistentDataPath(string path)
+        {
+            _persistentDataPath = Path.GetFullPath(path);
+            Directory.CreateDirectory(_persistentDataPath);
+        }
+    }
+}

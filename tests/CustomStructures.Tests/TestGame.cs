@@ -1,0 +1,49 @@
+using System;
+using System.IO;
+using System.Text;
+using Game;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace CustomStructures.Tests
+{
+    /// <summary>A game started through the start's own boot code in a fresh folder, with its output captured.</summary>
+    public sealed class TestGame : IDisposable
+    {
+        private readonly StringWriter _output = new StringWriter();
+        private readonly TextWriter _previousOut = Console.Out;
+
+        public GameHost Host { get; }
+
+        public TestGame()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "cs-tests", Guid.NewGuid().ToString("N"));
+            Host = new GameHost(root);
+            Console.SetOut(_output);
+        }
+
+        public string Output => _output.ToString();
+
+        /// <summary>Writes a file into the game's Structures folder before or after the start.</summary>
+        public void AddStructureFile(string fileName, string text)
+        {
+            Directory.CreateDirectory(Host.StructuresFolder);
+            File.WriteAllText(Path.Combine(Host.StructuresFolder, fileName), text);
+        }
+
+        /// <summary>Runs one input line and returns what it printed.</summary>
+        public string Run(string line)
+        {
+            int from = _output.GetStringBuilder().Length;
+            Host.Execute(line);
+            return _output.GetStringBuilder().ToString(from, _output.GetStringBuilder().Length - from);
+        }
+
+        public void Dispose()
+        {
+            Console.SetOut(_previousOut);
+            try { Directory.Delete(Host.Root, true); } catch (IOException) { }
+        }
+    }
+}
