@@ -25,13 +25,15 @@ public static class SaveSystem
         JsonObject root = new JsonObject
         {
             ["biomeDepth"] = world.biomeDepth,
-            ["totalTraveled"] = world.totalTraveled
+            ["totalTraveled"] = world.totalTraveled,
+            ["seed"] = world.seed,
+            ["debugWorld"] = world.debugWorld
         };
         Directory.CreateDirectory(Application.persistentDataPath);
         File.WriteAllBytes(SavePath, Zip(root.ToJsonString()));
     }
 
-    /// <summary>Reads the save into the world when a loaded run starts; false when there is nothing to load.</summary>
+    /// <summary>Reads the saved run when a loaded run starts; false when there is nothing to load.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool TryLoadGame()
     {
@@ -40,12 +42,14 @@ public static class SaveSystem
             return false;
         }
         JsonNode root = JsonNode.Parse(Unzip(File.ReadAllBytes(SavePath)));
-        WorldGeneration world = WorldGeneration.world;
-        if (world != null && root != null)
+        if (root == null)
         {
-            world.biomeDepth = (int)root["biomeDepth"];
-            world.totalTraveled = (int)root["totalTraveled"];
+            return false;
         }
+        WorldGeneration.runDepth = (int)root["biomeDepth"];
+        WorldGeneration.runTraveled = (int)root["totalTraveled"];
+        WorldGeneration.runSeed = (int)root["seed"];
+        WorldGeneration.runDebugWorld = (bool)root["debugWorld"];
         return true;
     }
 

@@ -45,6 +45,13 @@ namespace Game
             var console = new GameObject("Console");
             UnityEngine.Object.DontDestroyOnLoad(console);
             console.AddComponent<ConsoleScript>();
+            GameCommands.Register();
+            if (withQol)
+                ConsoleScript.Commands.Add(new Command("seed", "QoL: makes the next runs seeded: seed <number>", args =>
+                {
+                    QoL_Unknown.SeedManager.SetSeed(int.Parse(args[1], System.Globalization.CultureInfo.InvariantCulture));
+                    ConsoleScript.instance.LogToConsole("Seed set to " + args[1] + ".");
+                }));
 
             Scenes.LoadMainMenu();
             Step();

@@ -67,6 +67,22 @@ namespace Game
             var camera = new GameObject("Main Camera") { tag = "MainCamera" };
             camera.AddComponent<Camera>();
             new GameObject("EventSystem").AddComponent<EventSystem>();
+            new GameObject("FluidManager").AddComponent<FluidManager>();
+
+            var player = new GameObject("Player");
+            foreach (var limbName in new[] { "Head", "Torso", "Legs" })
+            {
+                var limb = new GameObject(limbName);
+                limb.transform.SetParent(player.transform, false);
+                limb.transform.localPosition = new Vector3(0f, limbName == "Head" ? 0.6f : limbName == "Legs" ? -0.6f : 0f);
+                limb.AddComponent<BoxCollider2D>().size = new Vector2(0.5f, 0.6f);
+                limb.AddComponent<Limb>();
+            }
+            var body = player.AddComponent<Body>();
+            var playerCamera = camera.AddComponent<PlayerCamera>();
+            playerCamera.body = body;
+
+            new GameObject("World").AddComponent<WorldGeneration>();
         }
     }
 }

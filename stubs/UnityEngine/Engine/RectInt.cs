@@ -18,6 +18,18 @@ namespace UnityEngine
         public int width { get; set; }
 
         public int height { get; set; }
+
+        public int xMin => x;
+
+        public int yMin => y;
+
+        public int xMax => x + width;
+
+        public int yMax => y + height;
+
+        public bool Overlaps(RectInt other) => other.xMin < xMax && other.xMax > xMin && other.yMin < yMax && other.yMax > yMin;
+
+        public override string ToString() => $"(x:{x}, y:{y}, width:{width}, height:{height})";
     }
 
     public struct BoundsInt
