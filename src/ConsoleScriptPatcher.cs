@@ -43,10 +43,10 @@ internal class ConsoleScriptPatcher
     
     // Helper methods using cached methods
     private static void LogToConsole(ConsoleScript instance, string text) => _logToConsole.Invoke(instance, [text]);
-    private static void CheckArgumentCount(ConsoleScript instance, string[] args, int desired) => _checkArgumentCount.Invoke(instance, [args, desired]);
-    private static void CheckForWorld(ConsoleScript instance) => _checkForWorld.Invoke(instance, null);
-    private static bool ParseBool(ConsoleScript instance, string s) => (bool)_parseBool.Invoke(instance, [s]);
-    private static float ParseFloat(ConsoleScript instance, string s) => (float)_parseFloat.Invoke(instance, [s]);
+    private static void CheckArgumentCount(ConsoleScript instance, string[] args, int desired) => _checkArgumentCount.Invoke(instance, System.Reflection.BindingFlags.DoNotWrapExceptions, null, [args, desired], null);
+    private static void CheckForWorld(ConsoleScript instance) => _checkForWorld.Invoke(instance, System.Reflection.BindingFlags.DoNotWrapExceptions, null, null, null);
+    private static bool ParseBool(ConsoleScript instance, string s) => (bool)_parseBool.Invoke(instance, System.Reflection.BindingFlags.DoNotWrapExceptions, null, [s], null);
+    private static float ParseFloat(ConsoleScript instance, string s) => (float)_parseFloat.Invoke(instance, System.Reflection.BindingFlags.DoNotWrapExceptions, null, [s], null);
 
     internal static int ReloadStructuresAndRefreshCommands()
     {
@@ -354,7 +354,7 @@ internal class ConsoleScriptPatcher
                 if (args.Length < 2) throw new Exception("Usage: structurespawns <id> [<layer> <count|reset> | reset]");
                 var inputParts = args.Skip(1).ToList();
 
-                var layerPage = -1;
+                int? layerPage = null;
                 var layerCount = -1;
                 var resetAll = false;
                 var structureInput = string.Join(" ", inputParts);
@@ -389,9 +389,9 @@ internal class ConsoleScriptPatcher
                 {
                     CommunityStructureLocalPrefs.ClearLayerSpawnOverrides(id);
                 }
-                else if (layerPage != -1)
+                else if (layerPage != null)
                 {
-                    var layerIndex = layerPage;
+                    var layerIndex = layerPage.Value;
                     if (layerIndex < 0 || layerIndex >= 12)
                     {
                         throw new Exception($"Layer must be between 1 and {12}.");

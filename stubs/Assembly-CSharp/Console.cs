@@ -66,6 +66,7 @@ public class ConsoleScript : MonoBehaviour
             SaveSystem.SaveGame();
             LogToConsole("Game saved.");
         }));
+        PlayerCommands.Register(this);
     }
 
     public void LogToConsole(string text)

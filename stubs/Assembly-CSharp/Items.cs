@@ -125,6 +125,12 @@ public class WaterContainerItem : MonoBehaviour
 
     public float SpaceLeft => capacity - liquids.Values.Sum();
 
+    private void Awake()
+    {
+        // Each copy holds its own liquids (a copy of the prefab's).
+        liquids = new Dictionary<string, float>(liquids);
+    }
+
     public void DrainAll()
     {
         liquids.Clear();

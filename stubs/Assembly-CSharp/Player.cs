@@ -1,5 +1,6 @@
-// Stand-in for the game's player: PlayerCamera (input, hover and alerts), Body (hands, use and climbing),
-// Limb, Climbable (ropes and ladders), PauseHandler and GlobalDark (the tooltip).
+// Stand-in for the game's player: PlayerCamera (input, hover and alerts), Body (hands, use, and taking
+// hold of a climbable in reach and climbing it), Limb, Climbable (ropes and ladders), PauseHandler and
+// GlobalDark (the tooltip).
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -114,7 +115,8 @@ public class PlayerCamera : MonoBehaviour
         {
             return null;
         }
-        return Physics2D.OverlapPoint(cam.ScreenToWorldPoint(Input.mousePosition), -1);
+        // The terrain itself is not hovered.
+        return Physics2D.OverlapPoint(cam.ScreenToWorldPoint(Input.mousePosition), ~(1 << WorldGeneration.GroundLayer));
     }
 }
 
@@ -173,6 +175,45 @@ public class Body : MonoBehaviour
         }
     }
 
+    /// <summary>
+    /// Takes hold of the nearest active climbable within 1 unit of the body, at the point nearest to
+    /// it, and climbs it at velocity (up when positive); false when none is in reach.
+    /// </summary>
+    public bool StartClimbing(float velocity)
+    {
+        Climbable nearest = null;
+        float nearestGap = 1f;
+        float progress = 0f;
+        foreach (Climbable climbable in Climbable.allClimbables)
+        {
+            if (!climbable.isActiveAndEnabled)
+            {
+                continue;
+            }
+            float along = climbable.GetNearestDistance(transform.position, out float gap);
+            if (gap <= nearestGap)
+            {
+                nearest = climbable;
+                nearestGap = gap;
+                progress = along;
+            }
+        }
+        if (nearest == null)
+        {
+            return false;
+        }
+        currentClimbable = nearest;
+        climbableProgress = progress;
+        climbVelocity = velocity;
+        return true;
+    }
+
+    public void StopClimbing()
+    {
+        currentClimbable = null;
+        climbVelocity = 0f;
+    }
+
     /// <summary>Moves the body along its climbable by climbVelocity.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void HandleClimbing()
@@ -229,6 +270,28 @@ public class Climbable : MonoBehaviour
         {
             totalLength += Vector2.Distance(points[i - 1], points[i]);
         }
+    }
+
+    /// <summary>The distance along the climbable of its point nearest to the given one; gap is how far apart they are.</summary>
+    internal float GetNearestDistance(Vector2 point, out float gap)
+    {
+        gap = float.MaxValue;
+        float best = 0f;
+        float start = 0f;
+        for (int i = 1; i < points.Count; i++)
+        {
+            Vector2 segment = points[i] - points[i - 1];
+            float length = segment.magnitude;
+            float t = length > 0f ? Mathf.Clamp(Vector2.Dot(point - points[i - 1], segment) / length, 0f, length) : 0f;
+            float distance = Vector2.Distance(point, length > 0f ? points[i - 1] + segment * (t / length) : points[i - 1]);
+            if (distance < gap)
+            {
+                gap = distance;
+                best = start + t;
+            }
+            start += length;
+        }
+        return best;
     }
 
     /// <summary>The point at the given distance along the climbable from its first point.</summary>
@@ -302,8 +365,13 @@ public class GlobalDark : MonoBehaviour
         }
     }
 
+    /// <summary>Shows the tooltip (printed when it changes).</summary>
     public void SetTooltip((string name, string description) tooltip)
     {
+        if (this.tooltip != tooltip)
+        {
+            Debug.Log("[Tooltip] " + tooltip.name + ": " + tooltip.description);
+        }
         this.tooltip = tooltip;
     }
 }

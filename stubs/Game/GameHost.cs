@@ -40,12 +40,15 @@ namespace Game
             if (withCuCoreLib) Chainloader.StandInAddBuiltIn("net.cucorelib", "CUCoreLib", "1.0.0");
             if (withQol) Chainloader.StandInAddBuiltIn("org.bepinex.plugins.qol_unknown", "QoL", "1.0.0");
             if (withKrokMp) Chainloader.StandInAddBuiltIn("KrokMp", "KrokMp", "1.0.0");
+            Prefabs.Register();
+            if (withCuCoreLib) ExampleMod.Register();
             Chainloader.StandInLoadPlugins(Paths.PluginPath);
 
             var console = new GameObject("Console");
             UnityEngine.Object.DontDestroyOnLoad(console);
             console.AddComponent<ConsoleScript>();
             GameCommands.Register();
+            if (withCuCoreLib) CUCoreLib.Registries.ModOptionsCommand.Register();
             if (withQol)
                 ConsoleScript.Commands.Add(new Command("seed", "QoL: makes the next runs seeded: seed <number>", args =>
                 {

@@ -68,13 +68,14 @@ namespace Game
             camera.AddComponent<Camera>();
             new GameObject("EventSystem").AddComponent<EventSystem>();
             new GameObject("FluidManager").AddComponent<FluidManager>();
+            new GameObject("GlobalDark").AddComponent<GlobalDark>();
 
             var player = new GameObject("Player");
-            foreach (var limbName in new[] { "Head", "Torso", "Legs" })
+            foreach (var limbName in new[] { "UpTorso", "FootF", "FootB" })
             {
                 var limb = new GameObject(limbName);
                 limb.transform.SetParent(player.transform, false);
-                limb.transform.localPosition = new Vector3(0f, limbName == "Head" ? 0.6f : limbName == "Legs" ? -0.6f : 0f);
+                limb.transform.localPosition = limbName == "UpTorso" ? new Vector3(0f, 0.3f) : new Vector3(limbName == "FootF" ? 0.15f : -0.15f, -0.6f);
                 limb.AddComponent<BoxCollider2D>().size = new Vector2(0.5f, 0.6f);
                 limb.AddComponent<Limb>();
             }

@@ -1,4 +1,4 @@
-// Stand-in for TextMeshPro's text components (TMPro): TMP_Text and TextMeshProUGUI keep their text and style,
+// Stand-in for TextMeshPro's text components (TMPro): TMP_Text, TextMeshProUGUI and TextMeshPro keep their text and style,
 // and lay the text out plainly for measuring and hit-testing: rich-text tags are left out, every character is
 // half the font size wide, lines are 1.2 font sizes tall, starting at the top-left corner of the rectangle.
 // Nothing is drawn.
@@ -118,6 +118,11 @@ namespace TMPro
     }
 
     public class TextMeshProUGUI : TMP_Text
+    {
+    }
+
+    /// <summary>Text in the world (not on a canvas).</summary>
+    public class TextMeshPro : TMP_Text
     {
     }
 

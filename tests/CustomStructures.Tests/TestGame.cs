@@ -13,6 +13,9 @@ namespace CustomStructures.Tests
     {
         private readonly StringWriter _output = new StringWriter();
         private readonly TextWriter _previousOut = Console.Out;
+        /// <summary>The plug-in's fixed web addresses go to a closed local port unless a test maps them elsewhere.</summary>
+        public const string ClosedUrlMap = "https://releases.example/=http://127.0.0.1:9/;https://firestore.googleapis.com/=http://127.0.0.1:9/";
+        private readonly string _previousUrlMap = Environment.GetEnvironmentVariable("UNITY_URL_MAP");
 
         public GameHost Host { get; }
 
@@ -20,6 +23,7 @@ namespace CustomStructures.Tests
         {
             string root = Path.Combine(Path.GetTempPath(), "cs-tests", Guid.NewGuid().ToString("N"));
             Host = new GameHost(root);
+            Environment.SetEnvironmentVariable("UNITY_URL_MAP", ClosedUrlMap);
             Console.SetOut(_output);
         }
 
@@ -43,6 +47,7 @@ namespace CustomStructures.Tests
         public void Dispose()
         {
             Console.SetOut(_previousOut);
+            Environment.SetEnvironmentVariable("UNITY_URL_MAP", _previousUrlMap);
             try { Directory.Delete(Host.Root, true); } catch (IOException) { }
         }
     }

@@ -45,8 +45,8 @@ namespace CUCoreLib.Data
         }
 
         /// <summary>
-        /// Sets the value from text ("true"/"false" for a toggle, a number for a slider, kept within
-        /// the slider's range) and runs onChanged. False when the text does not parse.
+        /// Sets the value from text ("true"/"false" for a toggle, a number for a slider, passed through
+        /// as it is) and runs onChanged. False when the text does not parse.
         /// </summary>
         public bool Set(string text)
         {
@@ -61,7 +61,7 @@ namespace CUCoreLib.Data
             {
                 if (!float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out float number))
                     return false;
-                value = Math.Clamp(number, Min, Max);
+                value = number;
             }
 
             Value = value;

@@ -1,5 +1,5 @@
 // Stand-in for CUCoreLib's options registry (CUCoreLib.Registries): the options that mods register,
-// grouped by tab (category), which the start lists and sets.
+// grouped by tab (category), which the modoptions console command lists and sets.
 using System.Collections.Generic;
 using System.Linq;
 using CUCoreLib.Data;

@@ -1,7 +1,8 @@
 // Stand-in for Unity's UnityEngine.Networking web requests: UnityWebRequest makes the real HTTP call with
 // System.Net.Http on a background task, and a coroutine that yields on SendWebRequest() resumes when it is done.
 // Before a request is sent, the environment variable UNITY_URL_MAP ("fromPrefix=toPrefix;...") rewrites the first
-// matching URL prefix.
+// matching URL prefix. Only loopback addresses are reached: a request to any other host fails as a connection
+// error without being sent.
 using System;
 using System.Collections.Generic;
 using System.Net;
@@ -52,7 +53,7 @@ namespace UnityEngine.Networking
     {
         public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
 
-        private static readonly HttpClient Client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = true })
+        private static readonly HttpClient Client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = true, UseProxy = false })
         {
             Timeout = Timeout.InfiniteTimeSpan
         };
@@ -97,7 +98,15 @@ namespace UnityEngine.Networking
             if (_cancel != null) throw new InvalidOperationException("UnityWebRequest has already been sent.");
             _cancel = new CancellationTokenSource();
             if (timeout > 0) _cancel.CancelAfter(TimeSpan.FromSeconds(timeout));
-            var message = BuildMessage(MapUrl(url));
+            var target = MapUrl(url);
+            if (!Uri.TryCreate(target, UriKind.Absolute, out var uri) || !uri.IsLoopback)
+            {
+                error = "Cannot resolve destination host";
+                result = Result.ConnectionError;
+                _done = true;
+                return new UnityWebRequestAsyncOperation(this);
+            }
+            var message = BuildMessage(target);
             var token = _cancel.Token;
             Task.Run(() => Run(message, token));
             return new UnityWebRequestAsyncOperation(this);
