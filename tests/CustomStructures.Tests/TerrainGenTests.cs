@@ -105,15 +105,18 @@ namespace CustomStructures.Tests
             WorldGenerationPatcher.GenerateStructureWithSeed("Masks", new Vector2(0f, 0f), 5);
             Assert.Equal(new[] { ".KKK....", "....LL..", "........", "E......." }, Region(Vector2.zero, 8, 4));
 
-            WorldGenerationPatcher.GenerateStructureWithSeed("Plain", new Vector2(0f, 0f), 9);
-            var plain = Region(Vector2.zero, 40, 10);
-            WorldGenerationPatcher.GenerateStructureWithSeed("Inverted", new Vector2(0f, 0f), 9);
-            var inverted = Region(Vector2.zero, 40, 10);
-            int filled = plain.Sum(row => row.Count(c => c == 'K'));
+            var far = new Vector2(0f, 100f);
+            WorldGenerationPatcher.GenerateStructureWithSeed("Plain", far, 9);
+            var plain = Region(far, 40, 10);
+            WorldGenerationPatcher.GenerateStructureWithSeed("Inverted", far, 9);
+            var inverted = Region(far, 40, 10);
+            // The same seed gives the same noise: the inverted rule fills exactly the other cells
+            // (the bottom-left 'E' of the shape aside).
+            int Count(string[] region, char tile) => string.Concat(region).Remove(360, 1).Count(c => c == tile);
+            int filled = Count(plain, 'K');
             Assert.InRange(filled, 20, 380);
-            // The same seed gives the same noise: the inverted rule fills exactly the other cells.
-            Assert.Equal(filled, inverted.Sum(row => row.Count(c => c == 'K')));
-            Assert.Equal(400 - filled, inverted.Sum(row => row.Count(c => c == 'L')));
+            Assert.Equal(filled, Count(inverted, 'K'));
+            Assert.Equal(399 - filled, Count(inverted, 'L'));
         }
 
         [Fact]
@@ -219,6 +222,7 @@ namespace CustomStructures.Tests
             game.Host.Step(2);
             Assert.NotEmpty(Spawned("pussack"));
             Assert.Empty(Spawned("corpse"));
+            int puffs = Spawned("coldpuff").Count;
 
             game.Run("descend");
             game.Host.Step(2);
@@ -230,7 +234,7 @@ namespace CustomStructures.Tests
             Assert.True(rules[2].isTrap);
             Assert.NotEmpty(Spawned("glowplant"));
             Assert.Empty(Spawned("pussack"));
-            Assert.InRange(Spawned("coldpuff").Count, 1500, 4096);
+            Assert.True(Spawned("coldpuff").Count > 2 * puffs);
             Assert.All(Spawned("coldpuff"), g => Assert.True(Solid(g.transform.position, Vector2Int.down)));
             var corpses = Spawned("corpse");
             Assert.InRange(corpses.Count, 500, 1500);

@@ -14,7 +14,7 @@ namespace CustomStructures.Tests
         private readonly StringWriter _output = new StringWriter();
         private readonly TextWriter _previousOut = Console.Out;
         /// <summary>The plug-in's fixed web addresses go to a closed local port unless a test maps them elsewhere.</summary>
-        public const string ClosedUrlMap = "https://releases.example/=http://127.0.0.1:9/;https://firestore.googleapis.com/=http://127.0.0.1:9/";
+        private const string ClosedUrlMap = "https://releases.example/=http://127.0.0.1:9/;https://firestore.googleapis.com/=http://127.0.0.1:9/";
         private readonly string _previousUrlMap = Environment.GetEnvironmentVariable("UNITY_URL_MAP");
 
         public GameHost Host { get; }
