@@ -16,8 +16,8 @@ public static class Prefabs
         LayerMask.StandInSetLayerName(WorldGeneration.GroundLayer, "Ground");
 
         AddItem("scrap", 1f, "materials");
-        AddItem("metalplate", 4f, "materials");
-        Item.itemInfos["metalplate"].scaleWeightWithCondition = true;
+        // A plate weighs less the more it is worn.
+        AddItem("metalplate", 4f, "materials", true);
         AddItem("bandage", 0.2f, "medical");
         AddItem("aquapple", 0.3f, "food");
         AddItem("popfruit", 0.3f, "food");
@@ -25,6 +25,7 @@ public static class Prefabs
         AddItem("blueprint", 0.1f, "unobtainable");
 
         AddContainer("box", 1.5f, 10f, 5f);
+        // A toolbox comes with a scrap inside.
         GameObject toolbox = AddContainer("toolbox", 2f, 8f, 4f);
         GameObject spare = Child(toolbox, "scrap");
         spare.AddComponent<Item>().id = "scrap";
@@ -105,9 +106,9 @@ public static class Prefabs
     }
 
     /// <summary>A plain item prefab and its entry in the item table.</summary>
-    private static GameObject AddItem(string id, float weight, string category)
+    private static GameObject AddItem(string id, float weight, string category, bool scaleWeightWithCondition = false)
     {
-        Item.itemInfos[id] = new ItemInfo { id = id, weight = weight, category = category };
+        Item.itemInfos[id] = new ItemInfo { id = id, weight = weight, category = category, scaleWeightWithCondition = scaleWeightWithCondition };
         GameObject prefab = GameObject.StandInAsset(id);
         prefab.AddComponent<Item>().id = id;
         Resources.StandInRegister(id, prefab);
