@@ -1632,11 +1632,11 @@ namespace Custom_Structures
                     return;
                 }
 
-                _suppressedRaycasters.Clear();
                 // FindObjectsOfTypeAll also returns inactive objects and assets, hence the enabled
                 // and activeInHierarchy filter. Only raycasters outside the browser canvas that
                 // this call turns off are recorded, and only those are re-enabled on hide, so
-                // raycasters that were already off stay off.
+                // raycasters that were already off stay off. The list is kept when showing an open
+                // browser again, so the ones switched off before are still restored.
                 GraphicRaycaster[] all = Resources.FindObjectsOfTypeAll<GraphicRaycaster>();
                 for (int i = 0; i < all.Length; i++)
                 {
@@ -1690,7 +1690,6 @@ namespace Custom_Structures
                     return;
                 }
 
-                _suppressedSelectables.Clear();
                 Selectable[] all = Resources.FindObjectsOfTypeAll<Selectable>();
                 for (int i = 0; i < all.Length; i++)
                 {

@@ -27,7 +27,7 @@ namespace Custom_Structures
             RegexOptions.Compiled);
 
         private static readonly Regex BlockMapOverrideRegex = new Regex(
-            "BlockMapOverrides\\s*=\\s*new\\s*Dictionary\\s*<\\s*char\\s*,\\s*int\\s*>\\s*\\{(?<body>.*?)\\}",
+            "BlockMapOverrides\\s*=\\s*new\\s*Dictionary\\s*<\\s*char\\s*,\\s*int\\s*>\\s*\\{(?<body>(?:\\{[^{}]*\\}|[^{}])*)\\}",
             RegexOptions.Compiled | RegexOptions.Singleline);
 
         private static readonly Regex BlockMapEntryRegex = new Regex(
@@ -39,7 +39,7 @@ namespace Custom_Structures
             RegexOptions.Compiled);
 
         private static readonly Regex EntityMapBodyRegex = new Regex(
-            "EntityMap\\s*=\\s*new\\s*Dictionary\\s*<\\s*char\\s*,\\s*string\\s*>\\s*\\{(?<body>.*?)\\}",
+            "EntityMap\\s*=\\s*new\\s*Dictionary\\s*<\\s*char\\s*,\\s*string\\s*>\\s*\\{(?<body>(?:\\{[^{}]*\\}|[^{}])*)\\}",
             RegexOptions.Compiled | RegexOptions.Singleline);
 
         private static readonly Regex EntityMapEntryRegex = new Regex(
@@ -148,7 +148,8 @@ namespace Custom_Structures
                         if (ov == null) continue;
                         int ox = (int)Math.Floor(ov.X + 0.5f);
                         int oy = (int)Math.Floor(ov.Y + 0.5f);
-                        occupied.Add(oy * width + ox);
+                        // Overlay Y counts from the bottom; precise keys count rows from the top.
+                        occupied.Add((height - oy - 1) * width + ox);
                     }
 
                     foreach (var kv in precisePlacements)
@@ -429,7 +430,7 @@ namespace Custom_Structures
         {
             if (string.IsNullOrWhiteSpace(code) || widthHint <= 0) return null;
 
-            int token = code.IndexOf("PrecisePositions", StringComparison.OrdinalIgnoreCase);
+            int token = code.IndexOf("PrecisePlacements", StringComparison.OrdinalIgnoreCase);
             if (token < 0) return null;
 
             int start = code.IndexOf('{', token);
@@ -927,8 +928,17 @@ namespace Custom_Structures
             if (string.IsNullOrWhiteSpace(json)) return null;
             var settings = new DataContractJsonSerializerSettings { UseSimpleDictionaryFormat = true };
             var serializer = new DataContractJsonSerializer(typeof(T), settings);
-            using (var stream = new MemoryStream(Encoding.UTF8.GetBytes(json)))
-                return serializer.ReadObject(stream) as T;
+            // Text that is not valid JSON for T reads as null, so the caller falls back instead of
+            // throwing out of TryParse.
+            try
+            {
+                using (var stream = new MemoryStream(Encoding.UTF8.GetBytes(json)))
+                    return serializer.ReadObject(stream) as T;
+            }
+            catch (SerializationException)
+            {
+                return null;
+            }
         }
     }
 }

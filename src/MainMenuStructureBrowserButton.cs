@@ -93,8 +93,12 @@ internal static class MainMenuStructureBrowserButton
         EnsureRunner();
         // Any scene loaded while the main menu isn't active counts as gameplay starting. The
         // WaitLoad prefix below also calls OnGameplayStarting, so it can be reached by both paths.
+        // Back on the main menu, the browser host that OnGameplayStarting destroyed is made again,
+        // so F7 works there.
         if (!IsMainMenuActive())
             CommunityStructureBrowserUI.OnGameplayStarting();
+        else
+            CommunityStructureBrowserUI.Initialize(Logger);
         _runner.BeginSetup();
     }
 

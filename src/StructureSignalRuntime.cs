@@ -2078,13 +2078,19 @@ namespace Custom_Structures
 
         /// <summary>
         /// A target counts as an emitter when it is a pod button, a bio terminal, or a scrap eater,
-        /// searching children and parents. A background binding with a signal id also qualifies.
+        /// searching children and parents. An item (used in hand) and a background binding with a
+        /// signal id also qualify.
         /// </summary>
         private static bool IsBackgroundUseEmitterTarget(GameObject target)
         {
             if (target == null)
             {
                 return false;
+            }
+
+            if (target.GetComponent<Item>() != null)
+            {
+                return true;
             }
 
             if (target.GetComponent<LifepodButton>() != null || target.GetComponentInParent<LifepodButton>() != null)

@@ -288,8 +288,16 @@ namespace Custom_Structures
             ModEnabled = PlayerPrefs.GetInt("MoreStructures_Enabled", 1) == 1;
             if (!ModEnabled || (__instance.debugWorld && !SpawnInDebugWorld)) return;
 
+            MoreStructuresMpCompat.PrepareForWorldGeneration(__instance);
             WorldLayerDef worldLayer = SelectWorldLayer(__instance);
             if (worldLayer != null) ApplyWorldLayer(__instance, worldLayer);
+
+            // A remote client rolls nothing of its own: it places what the host placed.
+            if (MoreStructuresMpCompat.IsClientWorldgenAuthoritySuppressed)
+            {
+                Plugin.Run(PlaceHostLayer(__instance));
+                return;
+            }
 
             var placements = new List<MoreStructuresMpCompat.StructurePlacementSync>();
             if (!StructurePlacementSave.TryTakeSavedPlacements(__instance, placements))
@@ -337,13 +345,66 @@ namespace Custom_Structures
 
         private static IEnumerator PlaceLayer(WorldGeneration world, List<MoreStructuresMpCompat.StructurePlacementSync> placements)
         {
-            foreach (var placement in placements)
+            for (int i = 0; i < placements.Count; i++)
             {
                 if (WorldGeneration.world != world) yield break;
-                IEnumerator routine = PlaceStructure(placement.StructureId, placement.Position, placement.Seed, null);
+                var placement = placements[i];
+                int done = i;
+                // Clients waiting for this layer are shown how far the host got.
+                MoreStructuresMpCompat.SetHostGenerationProgress(placement.StructureId, done, placements.Count);
+                IEnumerator routine = PlaceStructure(placement.StructureId, placement.Position, placement.Seed,
+                    fraction => MoreStructuresMpCompat.SetHostGenerationProgress(placement.StructureId, done + fraction, placements.Count));
                 while (routine.MoveNext()) yield return routine.Current;
             }
             StructurePlacementSave.RecordLayer(world, placements);
+            MoreStructuresMpCompat.SendGeneratedStructuresToClients(world, placements);
+        }
+
+        /// <summary>
+        /// A remote client's layer: waits for the host's placements (asking again now and then, and
+        /// showing the host's progress), takes none when the host does not answer at all, then places
+        /// each with the host's seed.
+        /// </summary>
+        private static IEnumerator PlaceHostLayer(WorldGeneration world)
+        {
+            const float retrySeconds = 10f;
+            float timeoutAt = MoreStructuresMpCompat.GetStructureSyncWaitTimeoutAt();
+            float retryAt = Time.realtimeSinceStartup + retrySeconds;
+            string shown = null;
+            List<MoreStructuresMpCompat.StructurePlacementSync> placements;
+            while (!MoreStructuresMpCompat.TryConsumePendingStructureSync(world, out placements))
+            {
+                if (WorldGeneration.world != world) yield break;
+                if (MoreStructuresMpCompat.ShouldFallbackToEmptyHostSync(world))
+                {
+                    Logger?.LogWarning("The host sent no structures for this layer; none are placed until it does.");
+                    MoreStructuresMpCompat.AcceptEmptyHostSync(world);
+                    continue;
+                }
+                if (Time.realtimeSinceStartup >= timeoutAt)
+                {
+                    Logger?.LogWarning("The host's structures did not arrive in time; asking again later.");
+                    MoreStructuresMpCompat.CancelStructureSync();
+                    yield break;
+                }
+                if (Time.realtimeSinceStartup >= retryAt)
+                {
+                    retryAt = Time.realtimeSinceStartup + retrySeconds;
+                    MoreStructuresMpCompat.RequestStructureSyncRetry(world);
+                }
+                if (MoreStructuresMpCompat.TryGetHostGenerationProgress(out string name, out float progress, out int total))
+                {
+                    string text = $"Waiting for the host: {name} ({Mathf.FloorToInt(progress)}/{total})";
+                    if (text != shown) Logger?.LogInfo(shown = text);
+                }
+                yield return null;
+            }
+            foreach (var placement in placements)
+            {
+                if (WorldGeneration.world != world) yield break;
+                IEnumerator routine = GenerateStructureIncrementalWithSeedForConsole(placement.StructureId, placement.Position, placement.Seed);
+                while (routine.MoveNext()) yield return routine.Current;
+            }
         }
 
         /// <summary>

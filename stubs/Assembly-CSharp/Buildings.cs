@@ -267,17 +267,36 @@ public class MineScript : MonoBehaviour
     public BuildingEntity build;
 
     private bool pressed;
+    private bool exploded;
 
     private void Awake()
     {
         build = GetComponent<BuildingEntity>();
     }
 
+    /// <summary>Once pressed, explodes when 0.8 seconds have passed: every other building within 3 units loses 100 health.</summary>
     private void Update()
     {
-        if (pressed)
+        if (!pressed || exploded)
         {
-            timeSincePressed += Time.deltaTime;
+            return;
+        }
+        timeSincePressed += Time.deltaTime;
+        if (timeSincePressed < 0.8f)
+        {
+            return;
+        }
+        exploded = true;
+        foreach (BuildingEntity other in FindObjectsOfType<BuildingEntity>())
+        {
+            if (other != build && Vector2.Distance(other.transform.position, transform.position) <= 3f)
+            {
+                other.health -= 100f;
+            }
+        }
+        if (build != null)
+        {
+            build.health = 0f;
         }
     }
 }

@@ -67,6 +67,7 @@ public class ConsoleScript : MonoBehaviour
             LogToConsole("Game saved.");
         }));
         PlayerCommands.Register(this);
+        SignalParts.RegisterCommands(this);
     }
 
     public void LogToConsole(string text)

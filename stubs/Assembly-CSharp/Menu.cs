@@ -63,6 +63,12 @@ public class PreRunScript : MonoBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Quit()
+    {
+        Application.Quit();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private IEnumerator WaitLoad()
     {
         yield return null;

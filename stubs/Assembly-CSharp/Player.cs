@@ -52,7 +52,7 @@ public class PlayerCamera : MonoBehaviour
         Debug.Log("[Alert] " + text);
     }
 
-    /// <summary>Hover, then E uses the hovered object and the left mouse button uses the held item.</summary>
+    /// <summary>Hover (a building's tooltip when nothing usable is hovered), then E uses the hovered object and the left mouse button uses the held item.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void HandleInput()
     {
@@ -62,7 +62,7 @@ public class PlayerCamera : MonoBehaviour
 
         Collider2D hovered = GetHoveredCollider();
         BuildingEntity build = hovered != null ? hovered.GetComponentInParent<BuildingEntity>() : null;
-        if (build != null)
+        if (build != null && usableObject == null)
         {
             HandleBuildingHover(build);
         }
@@ -157,15 +157,17 @@ public class Body : MonoBehaviour
         return HoldingItem(slot) ? hands[slot] : null;
     }
 
+    /// <summary>A click with the held item: the item is used.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UseItemInHand()
     {
         if (conscious && HoldingItem(handSlot))
         {
-            UseItem(GetItem(handSlot));
+            GetItem(handSlot).gameObject.SendMessage("OnUse", SendMessageOptions.DontRequireReceiver);
         }
     }
 
+    /// <summary>The inventory's use of an item.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UseItem(Item item)
     {

@@ -65,6 +65,7 @@ public static class Prefabs
         Locale.currentLang.other["crystaleffect3"] = "It has three properties.";
         Locale.currentLang.other["crystaleffect4"] = "It has four properties.";
         Locale.currentLang.other["crystaleffectmany"] = "It has many properties.";
+        for (int layer = 1; layer <= 12; layer++) Locale.currentLang.other["layertitle" + layer] = "Layer " + layer;
         AddSprited("Special/CrystalDistort", "crystaldistort").GetComponent<SpriteRenderer>().sharedMaterial = new Material(Shader.Find("CrystalDistort"));
 
         AddBuilding("geyser", "Geyser", "It spouts liquid.").AddComponent<GeyserScript>();
@@ -103,6 +104,7 @@ public static class Prefabs
         Resources.StandInRegister("climbingropeextended", rope);
 
         AddSprited("glowplant", "glowplant").GetComponent<SpriteRenderer>().sharedMaterial = new Material(Shader.Find("Sprite-Lit-Default"));
+        SignalParts.Register();
     }
 
     /// <summary>A plain item prefab and its entry in the item table.</summary>

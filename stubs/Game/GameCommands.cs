@@ -76,10 +76,11 @@ namespace Game
                 RequireWorld();
                 Vector2 center = args.Length > 2 ? new Vector2(ParseFloat(args, 1), ParseFloat(args, 2)) : (Vector2)PlayerCamera.main.body.transform.position;
                 float radius = args.Length > 3 ? ParseFloat(args, 3) : 8f;
-                // Root objects, and the structures' own tilemaps (background and hidden foreground) beside the chunks.
+                // Root objects, and the objects under the world grid beside the chunks (the structures' tilemaps, lights, triggers...).
+                var grid = WorldGeneration.world.worldGrid != null ? WorldGeneration.world.worldGrid.transform : null;
                 foreach (var go in UnityEngine.StandIn.Engine.AllGameObjects()
                              .Where(g => g.activeInHierarchy && g.GetComponent<ChunkScript>() == null
-                                         && (g.transform.parent == null || g.GetComponent<Tilemap>() != null))
+                                         && (g.transform.parent == null || g.transform.parent == grid || g.GetComponent<Tilemap>() != null))
                              .Where(g => Vector2.Distance(PositionOf(g), center) <= radius))
                 {
                     var components = string.Join(", ", go.GetComponents<Component>().Skip(1).Select(c => c.GetType().Name));
@@ -164,7 +165,7 @@ namespace Game
             if (go.TryGetComponent(out Climbable climbable))
                 facts.Add($"climbable {string.Join(" - ", climbable.points.Select(p => p.ToString()))} length {F(climbable.totalLength)}");
             foreach (var light in go.GetComponentsInChildren<Light2D>())
-                facts.Add($"light intensity {F(light.intensity)} colour {Hex(light.color)}");
+                facts.Add($"light intensity {F(light.intensity)} colour {Hex(light.color)}{(light.enabled ? "" : " off")}");
             if (go.TryGetComponent(out SpriteRenderer sprite) && sprite.sprite != null && plush == null)
                 facts.Add($"sprite {sprite.sprite.name}{(sprite.sprite.rect.width != sprite.sprite.texture.width ? $" {sprite.sprite.rect.width}x{sprite.sprite.rect.height}" : "")}");
             return string.Join("; ", facts);

@@ -19,7 +19,9 @@ namespace Game
 
         public string Root { get; }
         public string StructuresFolder => Path.Combine(Root, "BepInEx", "plugins", "Structures");
-        public bool Quit { get; private set; }
+        private bool _quit;
+        /// <summary>Set by the quit verb, or when the game quits (Application.Quit).</summary>
+        public bool Quit { get => _quit || Application.StandInQuitRequested; private set => _quit = value; }
 
         public GameHost(string root) => Root = Path.GetFullPath(root);
 
@@ -49,6 +51,7 @@ namespace Game
             console.AddComponent<ConsoleScript>();
             GameCommands.Register();
             if (withCuCoreLib) CUCoreLib.Registries.ModOptionsCommand.Register();
+            if (withKrokMp) KrokMpCommands.Register();
             if (withQol)
                 ConsoleScript.Commands.Add(new Command("seed", "QoL: makes the next runs seeded: seed <number>", args =>
                 {
@@ -71,7 +74,21 @@ namespace Game
         /// <summary>Runs frames on the simulated clock.</summary>
         public void Step(int frames = 1)
         {
-            for (int i = 0; i < frames; i++) Engine.Step();
+            for (int i = 0; i < frames; i++)
+            {
+                Engine.Step();
+                PrintDrawnGui();
+            }
+        }
+
+        private List<string> _drawnGui = new List<string>();
+
+        /// <summary>Prints what the immediate-mode GUI drew, when it differs from the frame before.</summary>
+        private void PrintDrawnGui()
+        {
+            if (GUI.StandInDrawn.SequenceEqual(_drawnGui)) return;
+            _drawnGui = GUI.StandInDrawn.ToList();
+            foreach (var line in _drawnGui) Console.WriteLine("[GUI] " + line);
         }
 
         /// <summary>Runs frames until the condition holds (or the frame budget runs out); true when it held.</summary>
@@ -91,6 +108,12 @@ namespace Game
             ("wait <frames>", "runs that many frames"),
             ("key <KeyCode>", "presses and releases a key (e.g. key F7, key Escape)"),
             ("mouse <x> <y>", "moves the mouse to a screen position"),
+            ("click <target> [left|right|middle]", "clicks a UI object: a path (Card/EnableButton), a label it shows (\"Enable\"), or path:part of its text"),
+            ("hover <target>", "moves the mouse onto a UI object"),
+            ("type <target> <text>", "replaces the text of an input field, one character a frame (quote text with spaces)"),
+            ("scroll <target> <amount>", "turns the mouse wheel over a UI object (negative scrolls down)"),
+            ("slide <target> <value>", "drags a slider to a value"),
+            ("screen", "prints the UI on screen, topmost first: each active object's text, picture and control"),
             ("quit", "ends the game"),
         };
 
@@ -128,6 +151,7 @@ namespace Game
                     else Console.WriteLine("Usage: mouse <x> <y>");
                     return;
             }
+            if (ScreenInput.Execute(this, line)) return;
             if (ConsoleScript.instance == null) Console.WriteLine("The console is not there.");
             else ConsoleScript.instance.ExecuteCommand(line);
         }

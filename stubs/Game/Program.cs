@@ -1,4 +1,4 @@
-// The start: `dotnet run --project stubs/Game -- [--root DIR] [--qol] [--krokmp] [--no-cucorelib]`.
+// The start: `dotnet run --project stubs/Game -- [--root DIR] [--qol] [--krokmp] [--no-cucorelib] [--host PORT | --join PORT]`.
 // It boots the stand-in game with the plug-in, then paces frames in real time and reads standard input
 // line by line (see `help`).
 using System;
@@ -14,6 +14,7 @@ namespace Game
         {
             string root = "game";
             bool qol = false, krokMp = false, cuCoreLib = true;
+            int hostPort = -1, joinPort = -1;
             for (int i = 0; i < args.Length; i++)
             {
                 switch (args[i])
@@ -22,14 +23,18 @@ namespace Game
                     case "--qol": qol = true; break;
                     case "--krokmp": krokMp = true; break;
                     case "--no-cucorelib": cuCoreLib = false; break;
+                    case "--host" when i + 1 < args.Length: hostPort = int.Parse(args[++i]); krokMp = true; break;
+                    case "--join" when i + 1 < args.Length: joinPort = int.Parse(args[++i]); krokMp = true; break;
                     default:
-                        Console.Error.WriteLine("Usage: Game [--root DIR] [--qol] [--krokmp] [--no-cucorelib]");
+                        Console.Error.WriteLine("Usage: Game [--root DIR] [--qol] [--krokmp] [--no-cucorelib] [--host PORT | --join PORT]");
                         return 2;
                 }
             }
 
             var host = new GameHost(root);
             host.Start(cuCoreLib, qol, krokMp);
+            if (hostPort >= 0) Session.Host(hostPort);
+            else if (joinPort >= 0) Session.Join(joinPort);
 
             var lines = new BlockingCollection<string>();
             var reader = new Thread(() =>

@@ -47,6 +47,12 @@ namespace Game
 
             AddMenuButton(canvas.transform, "StartButton", "Start Run", "StartRun", new Vector2(960f, 600f));
             AddMenuButton(canvas.transform, "LoadButton", "Load Run", "LoadRun", new Vector2(960f, 480f));
+
+            // Quit is a UI button (a Selectable), clicked through the EventSystem.
+            var quit = Ui("QuitButton", canvas.transform, typeof(Image), typeof(Button));
+            quit.transform.position = new Vector2(960f, 360f);
+            quit.GetComponent<Button>().onClick.AddListener(() => PreRunScript.instance.Quit());
+            Ui("Text", quit.transform, typeof(TextMeshProUGUI)).GetComponent<TextMeshProUGUI>().text = "Quit";
         }
 
         private static void AddMenuButton(Transform parent, string name, string label, string action, Vector2 screenPosition)
@@ -68,6 +74,7 @@ namespace Game
             camera.AddComponent<Camera>();
             new GameObject("EventSystem").AddComponent<EventSystem>();
             new GameObject("FluidManager").AddComponent<FluidManager>();
+            new GameObject("PauseHandler").AddComponent<PauseHandler>();
             new GameObject("GlobalDark").AddComponent<GlobalDark>();
 
             var player = new GameObject("Player");
@@ -82,6 +89,7 @@ namespace Game
             var body = player.AddComponent<Body>();
             var playerCamera = camera.AddComponent<PlayerCamera>();
             playerCamera.body = body;
+            playerCamera.hoverSquare = new GameObject("HoverSquare").AddComponent<SpriteRenderer>();
 
             new GameObject("World").AddComponent<WorldGeneration>();
         }

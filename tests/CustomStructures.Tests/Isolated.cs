@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
@@ -30,6 +31,9 @@ namespace CustomStructures.Tests
             var caller = new StackFrame(1).GetMethod().DeclaringType;
             var context = new GameLoadContext(Path.GetDirectoryName(typeof(Isolated).Assembly.Location));
             var copy = context.LoadFromAssemblyName(typeof(Isolated).Assembly.GetName()).GetType(caller.FullName, true);
+            // A type looked up by its name alone (Harmony's TypeByName) is this game's copy, not an earlier test's.
+            ResolveEventHandler resolve = (_, e) => context.Assemblies.FirstOrDefault(a => a.GetType(e.Name, false) != null);
+            AppDomain.CurrentDomain.TypeResolve += resolve;
             try
             {
                 copy.GetMethod(test).Invoke(Activator.CreateInstance(copy), null);
@@ -38,10 +42,14 @@ namespace CustomStructures.Tests
             {
                 ExceptionDispatchInfo.Capture(e.InnerException).Throw();
             }
+            finally
+            {
+                AppDomain.CurrentDomain.TypeResolve -= resolve;
+            }
             return true;
         }
 
-        private sealed class GameLoadContext : AssemblyLoadContext
+        internal sealed class GameLoadContext : AssemblyLoadContext
         {
             private readonly string _folder;
 

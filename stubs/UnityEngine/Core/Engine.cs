@@ -1,5 +1,5 @@
 // The stand-in engine's frame loop (not a Unity type): it keeps the live objects, runs the lifecycle messages
-// (Awake, OnEnable, Start, Update, LateUpdate, OnDisable, OnDestroy), steps coroutines and destroys queued objects.
+// (Awake, OnEnable, Start, Update, LateUpdate, OnGUI, OnDisable, OnDestroy), steps coroutines and destroys queued objects.
 // The start calls Step() once a frame; the clock advances by a fixed step.
 using System;
 using System.Collections;
@@ -342,6 +342,11 @@ namespace UnityEngine.StandIn
                 if (b.isActiveAndEnabled && b.started) Call(b, "LateUpdate");
 
             StepCoroutines(true);
+
+            // OnGUI redraws the immediate-mode GUI each frame.
+            GUI.StandInDrawn.Clear();
+            foreach (var b in Running())
+                if (b.isActiveAndEnabled && b.started) Call(b, "OnGUI");
 
             foreach (var entry in DestroyQueue.Where(e => e.at <= Time.time).ToList())
             {

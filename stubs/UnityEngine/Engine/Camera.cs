@@ -1,6 +1,6 @@
 // Stand-in for Unity's Camera: its settings, and screen-to-world through a plain orthographic mapping
 // (the screen, or the target texture, spans 2 * orthographicSize units high around the camera).
-// Render draws nothing: the target texture stays as it is.
+// Render draws nothing (the target texture stays as it is), then calls onPostRender.
 using System.Linq;
 
 namespace UnityEngine
@@ -57,6 +57,21 @@ namespace UnityEngine
             return transform.position + transform.rotation * local;
         }
 
-        public void Render() { }
+        /// <summary>World to screen pixels (origin bottom-left); z is the distance in front of the camera.</summary>
+        public Vector3 WorldToScreenPoint(Vector3 position)
+        {
+            Vector3 local = Quaternion.Inverse(transform.rotation) * (position - transform.position);
+            return new Vector3(
+                (local.x / (orthographicSize * aspect) + 1f) * 0.5f * PixelWidth,
+                (local.y / orthographicSize + 1f) * 0.5f * PixelHeight,
+                local.z);
+        }
+
+        public delegate void CameraCallback(Camera cam);
+
+        /// <summary>Called after a camera renders: a caller sees the scene as the camera rendered it.</summary>
+        public static CameraCallback onPostRender;
+
+        public void Render() => onPostRender?.Invoke(this);
     }
 }

@@ -73,6 +73,8 @@ namespace UnityEngine.Tilemaps
             for (int i = 0; i < positionArray.Length; i++) SetTile(positionArray[i], tileArray[i]);
         }
 
+        public TileBase GetTile(Vector3Int position) => _tiles.TryGetValue(position, out TileBase tile) ? tile : null;
+
         public bool HasTile(Vector3Int position) => _tiles.TryGetValue(position, out TileBase tile) && tile != null;
 
         public void ClearAllTiles() => _tiles.Clear();

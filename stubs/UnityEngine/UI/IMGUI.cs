@@ -1,5 +1,5 @@
 // Stand-in for Unity's immediate-mode GUI (GUI, GUILayout, GUIStyle, GUIContent, GUISkin, GUILayoutOption).
-// Nothing is drawn: each label or button drawn appends a line to GUI.StandInDrawn, which the start prints, and a
+// Nothing is drawn: each label or button drawn appends a line to GUI.StandInDrawn, which the start prints when it changes, and a
 // button reports a click only when the start has queued one for its text.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -51,7 +51,7 @@ namespace UnityEngine
 
         public static GUISkin skin { get; set; } = new GUISkin();
 
-        /// <summary>What the GUI drew, one line a label or button (a button as "[text]"); the start clears it.</summary>
+        /// <summary>What the GUI drew this frame, one line a label or button (a button as "[text]"); cleared before each frame's OnGUI.</summary>
         public static readonly List<string> StandInDrawn = new();
 
         /// <summary>Makes the next button drawn with this text report a click.</summary>

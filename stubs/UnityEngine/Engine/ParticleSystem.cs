@@ -1,0 +1,10 @@
+// Stand-in for Unity's ParticleSystem: whether it plays; nothing is emitted or drawn.
+namespace UnityEngine
+{
+    public class ParticleSystem : Component
+    {
+        public bool isPlaying { get; private set; }
+
+        public void Play() => isPlaying = true;
+    }
+}
