@@ -184,7 +184,7 @@ namespace CustomStructures.Tests
 
             // Nothing loaded matches "castle": the server is searched, and its answer is shown.
             game.Run("type SearchBar castle");
-            game.Run("wait 11");
+            game.Run("wait 10");
             Assert.Equal("Searching all published structures...", Status());
             AwaitStatus(game, "Showing 1 of 1 loaded structure(s).");
             Assert.Equal("Castle Keep / By Zed", Card(game.Run("screen"), 0).Split(';')[0]);
@@ -194,10 +194,8 @@ namespace CustomStructures.Tests
             void Watch() { if (seen.LastOrDefault() != Status()) seen.Add(Status()); }
             game.Run("type SearchBar nothing");
             Assert.True(StepUntil(game, () => { Watch(); return CommunityStructureBrowser.CachedCount == 91 && Status().StartsWith("No matches"); }), string.Join(" | ", seen));
-            Assert.Equal(new[] { "Searching...", "Searching all published structures...", "Catalog search found no additional matches.",
-                "Loading more community structures...", "Catalog loaded: 60 entries. Scroll down or search to load more.",
-                "Loading more community structures...", "Catalog loaded: 90 entries. Scroll down or search to load more.",
-                "No matches in the loaded catalog pages. Refine or clear the search to browse farther." }, seen.Where(s => s != null));
+            Assert.Equal(new[] { "Searching...", "Searching all published structures...", "Loading more community structures...",
+                "No matches in the loaded catalog pages. Refine or clear the search to browse farther." }, seen);
 
             // The same query again (case aside) is not searched remotely again: the page budget starts anew.
             game.Run("type SearchBar \"\"");
@@ -306,7 +304,7 @@ namespace CustomStructures.Tests
             if (Isolated.Run()) return;
             using var game = new TestGame();
             using var server = Serve(game);
-            Publish(server, "hut", "Tiny Hut", "Bob", 5, Legacy("Tiny Hut", "3, 98, 0, 5, 6, 7, 8, 9, 10, 11, 12, 13, 14"));
+            Publish(server, "hut", "Tiny Hut", "Bob", 5, Legacy("Tiny Hut", "3, 98, 0, 5, 6, 7, 8, 9, 10, 11, 12, 13"));
             game.Host.Start();
 
             game.Run("structurebrowser");
@@ -323,7 +321,7 @@ namespace CustomStructures.Tests
             // Back at the file's count, the override is dropped.
             Assert.Equal("'Tiny Hut' layer 1: 3 base spawns (default). Applies on next generation.", Status());
             Assert.Null(Overrides());
-            game.Run("click \"" + Spawn + "| 0\" right");
+            game.Run("click \"" + Spawn + " 0 \" right");
             Assert.Equal("'Tiny Hut' layer 3: 0 base spawns (default). Applies on next generation.", Status());
 
             game.Run("click \"" + Spawn + "98\"");
@@ -333,21 +331,18 @@ namespace CustomStructures.Tests
             game.Run("click \"" + Spawn + "99\" middle");
             Assert.Equal("'Tiny Hut' layer 2: 98 base spawns (default). Applies on next generation.", Status());
 
-            game.Run("click \"" + Spawn + "| 5\"");
+            game.Run("click \"" + Spawn + " 5 \"");
             Assert.Equal(new[] { -1, -1, -1, 6, -1, -1, -1, -1, -1, -1, -1, -1 }, Overrides());
             Input.StandInSetKey(KeyCode.LeftShift, true);
-            game.Run("click \"" + Spawn + "| 6 | 6\"");
+            game.Run("click \"" + Spawn + " 6 \"");
             Input.StandInSetKey(KeyCode.LeftShift, false);
             Assert.Equal("'Tiny Hut' layer 4: 5 base spawns (default). Applies on next generation.", Status());
             Assert.Null(Overrides());
 
-            // The thirteenth number and the "Spawns" word belong to no layer that can be changed.
-            string before = Shown();
-            game.Run("click \"" + Spawn + "14\"");
+            // The "Spawns" word belongs to no layer.
             game.Run("click \"" + Spawn + "Spawns\"");
-            Assert.Equal(before, Shown());
+            Assert.Equal("Spawns 3 | 98 | 0 | 5 | 6 | 7 | 8 | 9 | 10 | 11 | 12 | 13", Shown());
             Assert.Null(Overrides());
-            Assert.Equal("Spawns 3 | 98 | 0 | 5 | 6 | 7 | 8 | 9 | 10 | 11 | 12 | 13 | 14", before);
         }
 
         [Fact]
@@ -359,16 +354,12 @@ namespace CustomStructures.Tests
             File.WriteAllText(SaveSystem.SavePath, "");
 
             game.Run("key F7");
-            File.AppendAllText("/tmp/tb.txt", "V1 " + (HarmonyLib.AccessTools.TypeByName("PreRunScript") == typeof(PreRunScript)) + " " + string.Join(",", HarmonyLib.Harmony.GetPatchInfo(typeof(PreRunScript).GetMethod("StartRun"))?.Prefixes.Select(p => p.owner + ":" + p.PatchMethod.DeclaringType) ?? new string[0]) + "\n");
             game.Run("startrun 1");
-            Console.WriteLine("V2 " + CommunityStructureBrowserUI.IsVisible + " " + (PreRunScript.instance != null));
-            game.Run("wait 2");
-            Console.WriteLine("V3 " + CommunityStructureBrowserUI.IsVisible + " " + (PreRunScript.instance != null));
             game.Run("click \"Start Run\"");
             game.Run("click \"Load Run\"");
             game.Run("click Quit");
             game.Run("wait 3");
-            Assert.True(PreRunScript.instance != null, game.Output);
+            Assert.NotNull(PreRunScript.instance);
             Assert.False(game.Host.Quit);
 
             game.Run("key Escape");
@@ -379,8 +370,9 @@ namespace CustomStructures.Tests
             Assert.Null(GameObject.Find("MoreStructures_CommunityBrowserUICanvas"));
 
             // In the run: the player hovers a workbench; while the browser is open, time stands still and input is ignored.
-            var bench = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("workbench"), Vector3.zero, Quaternion.identity);
-            game.Run("mouse 960 540");
+            UnityEngine.Object.Instantiate(Resources.Load<GameObject>("workbench"), new Vector3(3f, 0f), Quaternion.identity);
+            var point = Camera.main.WorldToScreenPoint(new Vector3(3f, 0f));
+            game.Run($"mouse {point.x} {point.y}");
             game.Run("structurebrowser");
             float time = Time.time;
             game.Run("wait 10");

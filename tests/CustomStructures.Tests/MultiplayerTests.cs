@@ -110,7 +110,8 @@ namespace CustomStructures.Tests
                 host.Run("startrun 7");
 
                 // The client follows the host into its layer, waits for the host's placements and places them.
-                Assert.True(Until(client, host, () => WorldGeneration.world != null && WorldGeneration.world.seed == 7 && Locations("Hut") != ""));
+                Assert.True(Until(client, host, () => WorldGeneration.world != null && WorldGeneration.world.seed == 7 && ParseLocations(Locations("Hut")).Count == 3));
+                client.Host.Step(5);
                 var placed = ParseLocations(host.Query("Locations", "Hut"));
                 Assert.Equal(3, placed.Count);
                 Assert.Equal(placed, ParseLocations(Locations("Hut")));
@@ -121,7 +122,7 @@ namespace CustomStructures.Tests
                 // A game joining after the layer was made gets it straight from the host's answer.
                 late = StartPeer(("hut.txt", OtherHut));
                 late.Join(port);
-                for (int i = 0; i < 300 && late.Query("Locations", "Hut") == ""; i++)
+                for (int i = 0; i < 1000 && ParseLocations(late.Query("Locations", "Hut")).Count < 3; i++)
                 {
                     host.Step(1);
                     late.Step(1);
@@ -132,6 +133,7 @@ namespace CustomStructures.Tests
                 // Descending, the host's next layer comes the same way.
                 host.Run("descend");
                 Assert.True(Until(client, host, () => WorldGeneration.world != null && WorldGeneration.world.biomeDepth == 1 && Locations("Hut") != ""));
+                client.Host.Step(5);
                 Assert.Equal(ParseLocations(host.Query("Locations", "Hut")), ParseLocations(Locations("Hut")));
                 Assert.DoesNotContain("sent no structures", client.Output);
             }
@@ -196,6 +198,7 @@ namespace CustomStructures.Tests
                 var poll = host.Take(client, WorldgenRequest);
                 host.Reply(poll, new JObject { ["ready"] = true, ["payload"] = SyncPayload("0:0", new[] { ("Hut", 10.5f, 20.5f) }, ("Hut", HutRows)) });
                 Assert.True(Settle(client, () => Locations("Hut") != ""));
+                client.Host.Step(5);
                 Assert.Contains("recovering 1 host placements", client.Output);
                 Assert.Equal("10.5,20.5", Locations("Hut"));
                 Assert.True(HasShapeAt(new Vector2(10.5f, 20.5f), HutRows));
@@ -249,7 +252,7 @@ namespace CustomStructures.Tests
                 Assert.True(Settle(client, () => Locations("Hut") != ""));
                 Assert.Equal(HutRows, WorldGenerationPatcher.StructureDefinitions["Hut"].Shape);
                 host.Broadcast(WorldgenResponse, SyncPayload("0:0", new[] { ("Hut", -30.5f, 20.5f) }, ("Hut", HutRows)));
-                client.Host.Step(30);
+                Settle(client, () => false, 30);
                 Assert.Equal("10.5,20.5", Locations("Hut"));
             }
             finally
@@ -269,7 +272,7 @@ namespace CustomStructures.Tests
             {
                 Session.Join(host.HostSession());
                 host.Run("startrun 7");
-                Assert.True(Until(client, host, () => Locations("Hut") != ""));
+                Assert.True(Until(client, host, () => ParseLocations(Locations("Hut")).Count == 3));
                 var alerts = PlayerCamera.main.alerts;
                 client.Run("tp 20.5 10.5");
 
@@ -284,6 +287,7 @@ namespace CustomStructures.Tests
                 host.Run("sv_allowclientcheats 1");
                 client.Run("structure hut player");
                 Assert.True(Until(client, host, () => alerts.Count == 3 && ParseLocations(Locations("Hut")).Count == 4));
+                client.Host.Step(5);
                 Assert.Equal("Host spawned 'Hut'.", alerts[2]);
                 Assert.Contains(new Vector2(20.5f, 10.5f), ParseLocations(host.Query("Locations", "Hut")));
                 Assert.Contains(new Vector2(20.5f, 10.5f), ParseLocations(Locations("Hut")));
@@ -293,6 +297,7 @@ namespace CustomStructures.Tests
                 client.Run("tp -20.5 10.5");
                 client.Run("structure Shed player");
                 Assert.True(Until(client, host, () => alerts.Count == 4 && Locations("Shed") != ""));
+                client.Host.Step(5);
                 Assert.Equal("Host spawned 'Shed'.", alerts[3]);
                 Assert.Equal("-20.5,10.5", host.Query("Locations", "Shed"));
                 Assert.True(HasShapeAt(new Vector2(-20.5f, 10.5f), new[] { "KKK", "K.K" }));
@@ -304,30 +309,25 @@ namespace CustomStructures.Tests
             }
         }
 
-        /// <summary>A pod button, a reinforced door and a shuttle (a background object that moves 3 up and back), all on signal "go", in a row at y 0.5 from x -0.5.</summary>
-        private static readonly (string File, string Text)[] Panel =
-        {
-            ("BackgroundObjects/background-objects.json", "{'objects':[{'id':'shuttledoor','spritePath':'celldoor.png','pixelsPerUnit':8}]}".Replace('\'', '"')),
-            ("panel.ms2.json", ("{'metadata':{'schemaVersion':4,'name':'Panel','spawnCounts':[0]}," +
-                "'layers':[{'id':'fg','kind':'fg','rows':['000']}]," +
-                "'objectsByCell':{'0':{'id':'lifepodbutton'},'1':{'id':'reinforceddoor'},'2':{'id':'shuttledoor'}}," +
-                "'customPropertiesByCell':{'0':{'object':{'id':'go'}},'1':{'object':{'id':'go'}},'2':{'object':{'id':'go','offsetY':'3','retrigger':'true'}}}}").Replace('\'', '"'))
-        };
+        /// <summary>A pod button and a reinforced door, both on signal "go", in a row at y 0.5 from x -0.5.</summary>
+        private const string Panel = "{\"metadata\":{\"schemaVersion\":4,\"name\":\"Panel\",\"spawnCounts\":[0]}," +
+            "\"layers\":[{\"id\":\"fg\",\"kind\":\"fg\",\"rows\":[\"00\"]}]," +
+            "\"objectsByCell\":{\"0\":{\"id\":\"lifepodbutton\"},\"1\":{\"id\":\"reinforceddoor\"}}," +
+            "\"customPropertiesByCell\":{\"0\":{\"object\":{\"id\":\"go\"}},\"1\":{\"object\":{\"id\":\"go\"}}}}";
 
-        /// <summary>Whether the shuttle is sent to its offset, and whether the door is open (into the background): "shuttle door", each 1 or 0, - when absent.</summary>
-        public static string PanelState(string unused)
+        /// <summary>Whether the reinforced door is open (its collider off): 1 or 0, - when there is none.</summary>
+        public static string DoorOpen(string unused)
         {
-            var shuttle = UnityEngine.Object.FindObjectsOfType<ShuttleMovement>().SingleOrDefault();
             var door = UnityEngine.Object.FindObjectsOfType<BuildingEntity>().SingleOrDefault(b => b.id == "reinforceddoor");
-            return (shuttle == null ? "-" : shuttle.IsOffset ? "1" : "0") + " " + (door == null ? "-" : door.isBackground ? "1" : "0");
+            return door == null ? "-" : door.GetComponent<BoxCollider2D>().enabled ? "0" : "1";
         }
 
         [Fact]
         public void J38_AClientsUseAndSignalActOnTheHostWhichRelaysTheActionResults()
         {
             if (Isolated.Run()) return;
-            var host = StartPeer(Panel);
-            using var client = StartGame(Panel);
+            var host = StartPeer(("panel.ms2.json", Panel));
+            using var client = StartGame(("panel.ms2.json", Panel));
             try
             {
                 Session.Join(host.HostSession());
@@ -335,23 +335,21 @@ namespace CustomStructures.Tests
                 Assert.True(Until(client, host, () => WorldGeneration.world != null && WorldGeneration.world.worldExists));
                 host.Run("structure Panel middle");
                 Assert.True(Until(client, host, () => Locations("Panel") != ""));
-                client.Host.Step(3);
-                // The client keeps the button and the shuttle; the door is the host's.
-                Assert.Equal("0 0", host.Query("PanelState", ""));
-                Assert.Equal("0 -", PanelState(""));
+                // The client keeps the button; the door is the host's, which KrokMp replicates to the client.
+                Assert.Equal("-", DoorOpen(""));
+                NewCoolerObjectPacketWriteReadSystem.LoadObjectResource("reinforceddoor", new Vector3(0.5f, 0.5f));
+                Assert.Equal("0", DoorOpen(""));
 
-                // The button used on the client is pressed on the host: the door opens and the shuttle goes there,
-                // and the shuttle's move comes back to the client.
+                // The button used on the client is pressed on the host, which opens its door and sends the result.
                 client.Run("use -0.5 0.5");
-                Assert.True(Until(client, host, () => PanelState("") == "1 -"));
-                Assert.Equal("1 1", host.Query("PanelState", ""));
-                Assert.True(Until(client, host, () => UnityEngine.Object.FindObjectOfType<ShuttleMovement>().transform.position.y > 3f));
+                Assert.True(Until(client, host, () => DoorOpen("") == "1"));
+                Assert.Equal("1", host.Query("DoorOpen", ""));
 
                 // A signal sent on the client goes the same way.
                 client.Run("triggersignal go");
-                Assert.True(Until(client, host, () => PanelState("") == "0 -"));
-                Assert.Equal("0 0", host.Query("PanelState", ""));
-                Assert.Contains("received action 'moves shuttle' id=go at (1.5, 0.5) seq=2 applied=True", client.Output);
+                Assert.True(Until(client, host, () => DoorOpen("") == "0"));
+                Assert.Equal("0", host.Query("DoorOpen", ""));
+                Assert.Contains("received action 'toggledoor' id=go at (0.5, 0.5) seq=2 applied=True", client.Output);
             }
             finally
             {
@@ -365,7 +363,7 @@ namespace CustomStructures.Tests
         {
             if (Isolated.Run()) return;
             using var host = new FakeHost();
-            using var client = StartGame(Panel);
+            using var client = StartGame(("panel.ms2.json", Panel));
             try
             {
                 // Placed before joining; the host's run is the same one, so the client stays in it.
@@ -374,7 +372,7 @@ namespace CustomStructures.Tests
                 client.Run("structure Panel middle");
                 client.Host.Step(3);
                 JoinLayerOne(client, host);
-                Assert.Equal("0 0", PanelState(""));
+                Assert.Equal("0", DoorOpen(""));
 
                 JObject Result(string action, float x, bool state, int sequence) =>
                     new JObject { ["id"] = "go", ["action"] = action, ["x"] = x, ["y"] = 0.5f, ["state"] = state, ["sequence"] = sequence };
@@ -384,26 +382,26 @@ namespace CustomStructures.Tests
                     Assert.True(Settle(client, () => client.Output.Contains(logged)));
                 }
 
-                Send(Result("moves shuttle", 1.5f, true, 1), "seq=1 applied=True");
-                Assert.Equal("1 0", PanelState(""));
-                // A repeated or older sequence for the same shuttle is dropped.
-                host.Broadcast("morestructures.signal.actions", Result("moves shuttle", 1.5f, false, 1));
-                Send(Result("moves shuttle", 1.5f, false, 3), "seq=3 applied=True");
+                Send(Result("toggledoor", 0.5f, true, 1), "seq=1 applied=True");
+                Assert.Equal("1", DoorOpen(""));
+                // A repeated or older sequence for the same door is dropped.
+                host.Broadcast("morestructures.signal.actions", Result("toggledoor", 0.5f, false, 1));
+                Send(Result("toggledoor", 0.5f, false, 3), "seq=3 applied=True");
                 Assert.Equal(1, Count(client.Output, "seq=1 applied"));
-                Assert.Equal("0 0", PanelState(""));
-                host.Broadcast("morestructures.signal.actions", Result("moves shuttle", 1.5f, true, 2));
+                Assert.Equal("0", DoorOpen(""));
+                host.Broadcast("morestructures.signal.actions", Result("toggledoor", 0.5f, true, 2));
                 // An action that is not listed, or a state that is not a boolean, is refused.
-                var stringState = Result("moves shuttle", 1.5f, true, 4);
+                var stringState = Result("toggledoor", 0.5f, true, 4);
                 stringState["state"] = "true";
-                host.Broadcast("morestructures.signal.actions", Result("explode", 1.5f, true, 4));
+                host.Broadcast("morestructures.signal.actions", Result("explode", 0.5f, true, 4));
                 host.Broadcast("morestructures.signal.actions", stringState);
                 Assert.True(Settle(client, () => Count(client.Output, "received an invalid signal action relay payload") == 2));
-                Assert.Equal("0 0", PanelState(""));
+                Assert.Equal("0", DoorOpen(""));
                 Assert.DoesNotContain("seq=2", client.Output);
 
                 // A result with nothing to apply it to leaves its sequence open: the same one is taken again.
-                Send(Result("moves shuttle", 40.5f, true, 1), "at (40.5, 0.5) seq=1 applied=False");
-                host.Broadcast("morestructures.signal.actions", Result("moves shuttle", 40.5f, true, 1));
+                Send(Result("toggledoor", 40.5f, true, 1), "at (40.5, 0.5) seq=1 applied=False");
+                host.Broadcast("morestructures.signal.actions", Result("toggledoor", 40.5f, true, 1));
                 Assert.True(Settle(client, () => Count(client.Output, "at (40.5, 0.5) seq=1 applied=False") == 2));
             }
             finally

@@ -1,4 +1,4 @@
-// Stand-in for Unity's Camera: its settings, and screen-to-world through a plain orthographic mapping
+// Stand-in for Unity's Camera: its settings, and screen-to-world (and back) through a plain orthographic mapping
 // (the screen, or the target texture, spans 2 * orthographicSize units high around the camera).
 // Render draws nothing (the target texture stays as it is), then calls onPostRender.
 using System.Linq;

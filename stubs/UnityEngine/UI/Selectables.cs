@@ -130,7 +130,7 @@ namespace UnityEngine.UI
 
     /// <summary>
     /// Scrolls its content vertically inside the viewport: the content's top sits at the viewport's top, moved up by
-    /// the scrolled distance. onValueChanged fires in LateUpdate when the normalized position changed, as in Unity.
+    /// the scrolled distance. onValueChanged fires in LateUpdate when the content moved, as in Unity.
     /// </summary>
     public class ScrollRect : MonoBehaviour, IScrollHandler
     {
@@ -139,7 +139,7 @@ namespace UnityEngine.UI
         private ScrollRectEvent _onValueChanged;
         private int _onValueChangedOwner;
         private float _scrolled;
-        private float? _reported;
+        private Vector2? _reported;
 
         public ScrollRectEvent onValueChanged => PerInstance.Own(this, ref _onValueChanged, ref _onValueChangedOwner);
 
@@ -202,9 +202,10 @@ namespace UnityEngine.UI
         private void LateUpdate()
         {
             PlaceContent();
-            float position = verticalNormalizedPosition;
-            if (_reported.HasValue && _reported.Value != position) onValueChanged.Invoke(new Vector2(0f, position));
-            _reported = position;
+            if (content == null) return;
+            var moved = content.anchoredPosition;
+            if (_reported.HasValue && _reported.Value != moved) onValueChanged.Invoke(new Vector2(0f, verticalNormalizedPosition));
+            _reported = moved;
         }
     }
 
