@@ -14,12 +14,10 @@ namespace UnityEngine.StandIn
         public const float FrameStep = 1f / 60f;
 
         internal static bool CreatingAssets;
-        internal static float LevelLoadTime;
 
         private static readonly List<GameObject> Objects = new();
         private static readonly List<Coroutine> Coroutines = new();
         private static readonly List<(Object obj, float at)> DestroyQueue = new();
-        private static readonly List<AsyncOperation> Watched = new();
         private static readonly Dictionary<(Type, string), MethodInfo> MessageCache = new();
 
         public static void Reset()
@@ -28,11 +26,9 @@ namespace UnityEngine.StandIn
             Objects.Clear();
             Coroutines.Clear();
             DestroyQueue.Clear();
-            Watched.Clear();
             Time.time = Time.unscaledTime = Time.deltaTime = Time.unscaledDeltaTime = 0f;
             Time.frameCount = 0;
             Time.timeScale = 1f;
-            LevelLoadTime = 0f;
             Input.StandInReset();
         }
 
@@ -61,7 +57,6 @@ namespace UnityEngine.StandIn
         public static void UnloadScene()
         {
             foreach (var go in Roots().Where(g => !g.dontDestroyOnLoad)) DestroyNow(go);
-            LevelLoadTime = Time.time;
         }
 
         // ── Messages ─────────────────────────────────────────────────────────
@@ -234,10 +229,9 @@ namespace UnityEngine.StandIn
             foreach (var co in Coroutines.Where(c => c.owner == (object)owner && c.root == routine).ToList()) StopCoroutine(co);
         }
 
-        internal static void StopAllCoroutines(MonoBehaviour owner, bool invokesOnly = false)
+        internal static void StopAllCoroutines(MonoBehaviour owner)
         {
-            foreach (var co in Coroutines.Where(c => ReferenceEquals(c.owner, owner)).ToList())
-                if (!invokesOnly || co.root.GetType().Name.Contains("InvokeLater")) StopCoroutine(co);
+            foreach (var co in Coroutines.Where(c => ReferenceEquals(c.owner, owner)).ToList()) StopCoroutine(co);
         }
 
         private static bool Ready(Coroutine co, bool endOfFrame)
@@ -300,11 +294,6 @@ namespace UnityEngine.StandIn
             }
         }
 
-        internal static void WatchOperation(AsyncOperation op)
-        {
-            if (!Watched.Contains(op)) Watched.Add(op);
-        }
-
         // ── The frame ────────────────────────────────────────────────────────
 
         private static List<MonoBehaviour> Running() =>
@@ -319,12 +308,6 @@ namespace UnityEngine.StandIn
             Time.deltaTime = FrameStep * Time.timeScale;
             Time.time += Time.deltaTime;
             Time.frameCount++;
-
-            foreach (var op in Watched.Where(o => o.isDone).ToList())
-            {
-                Watched.Remove(op);
-                op.RaiseCompleted();
-            }
 
             var running = Running();
             foreach (var b in running)

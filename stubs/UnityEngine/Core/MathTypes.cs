@@ -26,13 +26,6 @@ namespace UnityEngine
 
         public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
 
-        public static Quaternion AngleAxis(float angle, Vector3 axis)
-        {
-            axis = axis.normalized;
-            var s = MathF.Sin(angle * Mathf.Deg2Rad / 2);
-            return new Quaternion(axis.x * s, axis.y * s, axis.z * s, MathF.Cos(angle * Mathf.Deg2Rad / 2));
-        }
-
         public static Quaternion Inverse(Quaternion q) => new(-q.x, -q.y, -q.z, q.w);
 
         public static float Angle(Quaternion a, Quaternion b)
@@ -122,9 +115,6 @@ namespace UnityEngine
         public static Color gray => new(0.5f, 0.5f, 0.5f, 1f);
         public static Color grey => gray;
 
-        public float grayscale => 0.299f * r + 0.587f * g + 0.114f * b;
-        public float maxColorComponent => MathF.Max(r, MathF.Max(g, b));
-
         public float this[int i]
         {
             get => i switch { 0 => r, 1 => g, 2 => b, 3 => a, _ => throw new IndexOutOfRangeException() };
@@ -135,32 +125,6 @@ namespace UnityEngine
         {
             t = Mathf.Clamp01(t);
             return new Color(x.r + (y.r - x.r) * t, x.g + (y.g - x.g) * t, x.b + (y.b - x.b) * t, x.a + (y.a - x.a) * t);
-        }
-
-        public static void RGBToHSV(Color rgb, out float H, out float S, out float V)
-        {
-            var max = MathF.Max(rgb.r, MathF.Max(rgb.g, rgb.b));
-            var min = MathF.Min(rgb.r, MathF.Min(rgb.g, rgb.b));
-            var d = max - min;
-            V = max;
-            S = max <= 0f ? 0f : d / max;
-            if (d <= 0f) { H = 0f; return; }
-            float h;
-            if (max == rgb.r) h = (rgb.g - rgb.b) / d % 6f;
-            else if (max == rgb.g) h = (rgb.b - rgb.r) / d + 2f;
-            else h = (rgb.r - rgb.g) / d + 4f;
-            h /= 6f;
-            H = h < 0f ? h + 1f : h;
-        }
-
-        public static Color HSVToRGB(float H, float S, float V)
-        {
-            var h = (H % 1f + 1f) % 1f * 6f;
-            var c = V * S;
-            var x = c * (1f - MathF.Abs(h % 2f - 1f));
-            var m = V - c;
-            var (r, g, b) = (int)h switch { 0 => (c, x, 0f), 1 => (x, c, 0f), 2 => (0f, c, x), 3 => (0f, x, c), 4 => (x, 0f, c), _ => (c, 0f, x) };
-            return new Color(r + m, g + m, b + m, 1f);
         }
 
         public static Color operator *(Color c, float d) => new(c.r * d, c.g * d, c.b * d, c.a * d);
@@ -209,7 +173,6 @@ namespace UnityEngine
         public const float PI = MathF.PI;
         public const float Deg2Rad = MathF.PI / 180f;
         public const float Rad2Deg = 180f / MathF.PI;
-        public const float Infinity = float.PositiveInfinity;
         public const float NegativeInfinity = float.NegativeInfinity;
         public static readonly float Epsilon = float.Epsilon;
 
@@ -241,37 +204,16 @@ namespace UnityEngine
         public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
         public static float Clamp01(float value) => Clamp(value, 0f, 1f);
         public static float Floor(float f) => MathF.Floor(f);
-        public static float Ceil(float f) => MathF.Ceiling(f);
         public static float Round(float f) => MathF.Round(f, MidpointRounding.ToEven);
         public static int FloorToInt(float f) => (int)MathF.Floor(f);
         public static int CeilToInt(float f) => (int)MathF.Ceiling(f);
         public static int RoundToInt(float f) => (int)MathF.Round(f, MidpointRounding.ToEven);
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
         public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
-        public static float InverseLerp(float a, float b, float value) => a != b ? Clamp01((value - a) / (b - a)) : 0f;
         public static float MoveTowards(float current, float target, float maxDelta) =>
             MathF.Abs(target - current) <= maxDelta ? target : current + MathF.Sign(target - current) * maxDelta;
         public static float Repeat(float t, float length) => Clamp(t - MathF.Floor(t / length) * length, 0f, length);
-        public static float PingPong(float t, float length)
-        {
-            t = Repeat(t, length * 2f);
-            return length - MathF.Abs(t - length);
-        }
-        public static float SmoothStep(float from, float to, float t)
-        {
-            t = Clamp01(t);
-            t = -2f * t * t * t + 3f * t * t;
-            return to * t + from * (1f - t);
-        }
-        public static float DeltaAngle(float current, float target)
-        {
-            var d = Repeat(target - current, 360f);
-            return d > 180f ? d - 360f : d;
-        }
-        public static float LerpAngle(float a, float b, float t) => a + DeltaAngle(a, b) * Clamp01(t);
         public static bool Approximately(float a, float b) => MathF.Abs(b - a) < MathF.Max(1E-06f * MathF.Max(MathF.Abs(a), MathF.Abs(b)), float.Epsilon * 8f);
-        public static int NextPowerOfTwo(int value) => value <= 0 ? 0 : (int)System.Numerics.BitOperations.RoundUpToPowerOf2((uint)value);
-        public static bool IsPowerOfTwo(int value) => value > 0 && (value & (value - 1)) == 0;
 
         /// <summary>A smooth deterministic 2D noise in 0..1 (value noise with smoothstep), as a stand-in for Perlin noise.</summary>
         public static float PerlinNoise(float x, float y)
@@ -302,7 +244,6 @@ namespace UnityEngine
         public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) { }
 
         public static Rect zero => new(0f, 0f, 0f, 0f);
-        public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new(xmin, ymin, xmax - xmin, ymax - ymin);
 
         public Vector2 position { get => new(x, y); set { x = value.x; y = value.y; } }
         public Vector2 size { get => new(width, height); set { width = value.x; height = value.y; } }
@@ -354,8 +295,6 @@ namespace UnityEngine
         public bool Intersects(Bounds b) =>
             min.x <= b.max.x && max.x >= b.min.x && min.y <= b.max.y && max.y >= b.min.y && min.z <= b.max.z && max.z >= b.min.z;
 
-        public Vector3 ClosestPoint(Vector3 p) => Vector3.Min(Vector3.Max(p, min), max);
-
         public bool Equals(Bounds other) => center.Equals(other.center) && extents.Equals(other.extents);
         public override bool Equals(object obj) => obj is Bounds b && Equals(b);
         public override int GetHashCode() => HashCode.Combine(center, extents);
@@ -364,39 +303,9 @@ namespace UnityEngine
         public override string ToString() => $"Center: {center}, Extents: {extents}";
     }
 
-    public struct Matrix4x4
-    {
-        public float m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33;
-
-        public static Matrix4x4 identity => new() { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
-
-        public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
-        {
-            var r = q * new Vector3(s.x, 0, 0);
-            var u = q * new Vector3(0, s.y, 0);
-            var f = q * new Vector3(0, 0, s.z);
-            return new Matrix4x4
-            {
-                m00 = r.x, m10 = r.y, m20 = r.z,
-                m01 = u.x, m11 = u.y, m21 = u.z,
-                m02 = f.x, m12 = f.y, m22 = f.z,
-                m03 = pos.x, m13 = pos.y, m23 = pos.z, m33 = 1f
-            };
-        }
-
-        public Vector3 MultiplyPoint3x4(Vector3 p) => new(
-            m00 * p.x + m01 * p.y + m02 * p.z + m03,
-            m10 * p.x + m11 * p.y + m12 * p.z + m13,
-            m20 * p.x + m21 * p.y + m22 * p.z + m23);
-
-        public Vector3 MultiplyPoint(Vector3 p) => MultiplyPoint3x4(p);
-    }
-
     public static class Random
     {
         private static System.Random _rng = new();
-
-        public static void InitState(int seed) => _rng = new System.Random(seed);
 
         public static float value => (float)_rng.NextDouble();
 
@@ -406,19 +315,8 @@ namespace UnityEngine
         /// <summary>Float range: both ends inclusive.</summary>
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + (float)_rng.NextDouble() * (maxInclusive - minInclusive);
 
-        public static Vector2 insideUnitCircle
-        {
-            get
-            {
-                var angle = value * MathF.PI * 2f;
-                var r = MathF.Sqrt(value);
-                return new Vector2(MathF.Cos(angle) * r, MathF.Sin(angle) * r);
-            }
-        }
-
         public static Quaternion rotation => Quaternion.Euler(value * 360f, value * 360f, value * 360f);
 
-        public static Color ColorHSV() => Color.HSVToRGB(value, value, value);
     }
 
     public enum LogType { Error, Assert, Warning, Log, Exception }
@@ -442,16 +340,11 @@ namespace UnityEngine
 
         public static void Log(object message) => Write(LogType.Log, message);
         public static void Log(object message, Object context) => Write(LogType.Log, message);
-        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
         public static void LogWarning(object message) => Write(LogType.Warning, message);
         public static void LogWarning(object message, Object context) => Write(LogType.Warning, message);
-        public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args));
         public static void LogError(object message) => Write(LogType.Error, message);
         public static void LogError(object message, Object context) => Write(LogType.Error, message);
-        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args));
         public static void LogException(Exception exception) => Write(LogType.Exception, $"{exception.GetType().Name}: {exception.Message}", exception.StackTrace ?? "");
         public static void LogException(Exception exception, Object context) => LogException(exception);
-        public static void DrawLine(Vector3 start, Vector3 end, Color color = default, float duration = 0f) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color = default, float duration = 0f) { }
     }
 }

@@ -8,8 +8,6 @@ namespace UnityEngine
 {
     public class MonoBehaviour : Behaviour
     {
-        public bool useGUILayout { get; set; } = true;
-
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine);
 
         public Coroutine StartCoroutine(string methodName)
@@ -24,24 +22,13 @@ namespace UnityEngine
 
         public void StopAllCoroutines() => Engine.StopAllCoroutines(this);
 
-        public void Invoke(string methodName, float time) => StartCoroutine(InvokeLater(methodName, time, -1f));
+        public void Invoke(string methodName, float time) => StartCoroutine(InvokeLater(methodName, time));
 
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => StartCoroutine(InvokeLater(methodName, time, repeatRate));
-
-        public void CancelInvoke() => Engine.StopAllCoroutines(this, invokesOnly: true);
-
-        private IEnumerator InvokeLater(string methodName, float time, float repeatRate)
+        private IEnumerator InvokeLater(string methodName, float time)
         {
             yield return new WaitForSeconds(time);
-            do
-            {
-                Engine.SendMessage(gameObject, methodName, null, this);
-                if (repeatRate < 0f) yield break;
-                yield return new WaitForSeconds(repeatRate);
-            } while (true);
+            Engine.SendMessage(gameObject, methodName, null, this);
         }
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class YieldInstruction { }
@@ -98,31 +85,8 @@ namespace UnityEngine
     /// <summary>An operation that finishes later; the frame loop resumes coroutines waiting on it once isDone.</summary>
     public class AsyncOperation : YieldInstruction
     {
-        private bool _completedRaised;
-        private Action<AsyncOperation> _completed;
-
         public virtual bool isDone => true;
         public virtual float progress => isDone ? 1f : 0f;
-        public bool allowSceneActivation { get; set; } = true;
-        public int priority { get; set; }
-
-        public event Action<AsyncOperation> completed
-        {
-            add
-            {
-                _completed += value;
-                if (isDone) RaiseCompleted();
-                else Engine.WatchOperation(this);
-            }
-            remove => _completed -= value;
-        }
-
-        internal void RaiseCompleted()
-        {
-            if (_completedRaised) return;
-            _completedRaised = true;
-            _completed?.Invoke(this);
-        }
     }
 
     /// <summary>The simulated clock: each frame advances it by a fixed step (scaled by timeScale for game time).</summary>
@@ -133,12 +97,6 @@ namespace UnityEngine
         public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
         public static float realtimeSinceStartup => unscaledTime;
-        public static double realtimeSinceStartupAsDouble => unscaledTime;
-        public static double timeAsDouble => time;
-        public static float timeSinceLevelLoad => time - Engine.LevelLoadTime;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedTime => time;
-        public static float smoothDeltaTime => deltaTime;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
     }

@@ -7,7 +7,6 @@ using UnityEngine.StandIn;
 
 namespace UnityEngine
 {
-    public enum Space { World, Self }
 
     public class Transform : Component, IEnumerable
     {
@@ -99,12 +98,6 @@ namespace UnityEngine
             set => rotation = Quaternion.Euler(value);
         }
 
-        public Vector3 localEulerAngles
-        {
-            get => localRotation.eulerAngles;
-            set => localRotation = Quaternion.Euler(value);
-        }
-
         public Vector3 lossyScale
         {
             get
@@ -132,27 +125,15 @@ namespace UnityEngine
             return new Vector3(Div(local.x, s.x), Div(local.y, s.y), Div(local.z, s.z));
         }
 
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-
         public Vector3 TransformVector(Vector3 vector)
         {
             var s = lossyScale;
             return rotation * new Vector3(vector.x * s.x, vector.y * s.y, vector.z * s.z);
         }
 
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-
-        public void Translate(Vector3 translation) => position += translation;
-
         public void Rotate(Vector3 eulers) => localRotation = localRotation * Quaternion.Euler(eulers);
 
         public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
-
-        public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
-        {
-            this.position = position;
-            this.rotation = rotation;
-        }
 
         public Transform Find(string n)
         {
@@ -167,8 +148,6 @@ namespace UnityEngine
             }
             return current;
         }
-
-        public Transform FindChild(string n) => Find(n);
 
         public bool IsChildOf(Transform parent)
         {
@@ -191,18 +170,12 @@ namespace UnityEngine
 
         public void SetAsFirstSibling() => SetSiblingIndex(0);
 
-        public void DetachChildren()
-        {
-            foreach (var child in children.ToArray()) child.SetParent(null);
-        }
-
         public IEnumerator GetEnumerator() => new List<Transform>(children).GetEnumerator();
     }
 
     public class RectTransform : Transform
     {
         public enum Axis { Horizontal, Vertical }
-        public enum Edge { Left, Right, Top, Bottom }
 
         public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
