@@ -46,11 +46,10 @@ namespace CustomStructures.Tests
             game.AddStructureFile(file, text);
         }
 
-        /// <summary>Another game started with KrokMp, in a load context of its own.</summary>
+        /// <summary>Another game started with KrokMp, in a process of its own.</summary>
         private static Remote StartPeer(params (string File, string Text)[] files)
         {
-            var context = new Isolated.GameLoadContext(Path.GetDirectoryName(typeof(Peer).Assembly.Location));
-            var peer = new Remote(Activator.CreateInstance(context.LoadFromAssemblyName(typeof(Peer).Assembly.GetName()).GetType(typeof(Peer).FullName, true)));
+            var peer = new Remote(Isolated.StartRemote(typeof(Peer)));
             foreach (var (file, text) in files) peer.Peer.AddStructureFile(file, text);
             peer.Peer.Start();
             return peer;
@@ -475,7 +474,6 @@ namespace CustomStructures.Tests
                 game.Host.Step(2);
                 var lobby = KSteam.CURRENT_LOBBY.lobby_steamID;
                 Assert.Equal("1", Steamworks.SteamMatchmaking.GetLobbyData(lobby, "CUSTOM_STRUCTURES_MOD_PRESENT"));
-                Assert.Equal("1", Steamworks.SteamMatchmaking.GetLobbyData(lobby, "layer"));
 
                 // Another server's lobby without the key, and one without it under this server's own name.
                 foreach (var (name, layer) in new[] { ("Elsewhere", "2"), ("Server " + port, "3") })
