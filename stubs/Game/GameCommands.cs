@@ -26,23 +26,8 @@ namespace Game
         public static void Register()
         {
             Add("startrun", "Starts a new run: startrun [seed]", args =>
-            {
-                RequireMenu();
-                WorldGeneration.runSeed = args.Length > 1 ? int.Parse(args[1], CultureInfo.InvariantCulture) : new System.Random().Next();
-                WorldGeneration.runDepth = 0;
-                WorldGeneration.runTraveled = 0;
-                WorldGeneration.runDebugWorld = false;
-                PreRunScript.instance.StartRun();
-            });
-            Add("debugworld", "Starts a run in the debug world.", args =>
-            {
-                RequireMenu();
-                WorldGeneration.runSeed = 1;
-                WorldGeneration.runDepth = 0;
-                WorldGeneration.runTraveled = 0;
-                WorldGeneration.runDebugWorld = true;
-                PreRunScript.instance.StartRun();
-            });
+                StartRun(args.Length > 1 ? int.Parse(args[1], CultureInfo.InvariantCulture) : new System.Random().Next(), false));
+            Add("debugworld", "Starts a run in the debug world.", args => StartRun(1, true));
             Add("loadrun", "Loads the saved run.", args =>
             {
                 RequireMenu();
@@ -177,6 +162,16 @@ namespace Game
         private static string F(float value) => value.ToString("0.##", CultureInfo.InvariantCulture);
 
         private static string Hex(Color c) => $"#{(int)Math.Round(c.r * 255):X2}{(int)Math.Round(c.g * 255):X2}{(int)Math.Round(c.b * 255):X2}";
+
+        private static void StartRun(int seed, bool debugWorld)
+        {
+            RequireMenu();
+            WorldGeneration.runSeed = seed;
+            WorldGeneration.runDepth = 0;
+            WorldGeneration.runTraveled = 0;
+            WorldGeneration.runDebugWorld = debugWorld;
+            PreRunScript.instance.StartRun();
+        }
 
         private static void Add(string name, string description, Action<string[]> action) =>
             ConsoleScript.Commands.Add(new Command(name, description, action));

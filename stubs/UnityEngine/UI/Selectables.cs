@@ -213,8 +213,6 @@ namespace UnityEngine.UI
     {
         public enum FitMode { Unconstrained, MinSize, PreferredSize }
 
-        public FitMode horizontalFit { get; set; }
-
         public FitMode verticalFit { get; set; }
     }
 
