@@ -230,8 +230,6 @@ namespace UnityEngine
         }
     }
 
-    public class SerializeField : Attribute { }
-
     public class ScriptableObject : Object
     {
         public static T CreateInstance<T>() where T : ScriptableObject, new() => new T();
