@@ -82,19 +82,6 @@ namespace CustomStructures.Tests
                 .Select(p => new Vector2(float.Parse(p[0], CultureInfo.InvariantCulture), float.Parse(p[1], CultureInfo.InvariantCulture)))
                 .ToList();
 
-        /// <summary>True when the world holds the rows' blocks centred on the position ('.' cells are not checked).</summary>
-        private static bool HasShapeAt(Vector2 position, string[] rows)
-        {
-            var world = WorldGeneration.world;
-            var center = world.WorldToBlockPos(position);
-            int startX = center.x - rows[0].Length / 2, startY = center.y - rows.Length / 2;
-            for (int row = 0; row < rows.Length; row++)
-                for (int x = 0; x < rows[row].Length; x++)
-                    if (rows[row][x] != '.' && world.GetBlock(new Vector2Int(startX + x, startY + rows.Length - 1 - row)) != WorldGenerationPatcher.GlobalBlockMap[rows[row][x]])
-                        return false;
-            return true;
-        }
-
         [Fact]
         public void J36_ClientsPlaceTheHostsLayerWithTheHostsDefinitionsAndALateJoinerRecoversIt()
         {
@@ -115,7 +102,7 @@ namespace CustomStructures.Tests
                 Assert.Equal(3, placed.Count);
                 Assert.Equal(placed, ParseLocations(Locations("Hut")));
                 Assert.Equal(HutRows, WorldGenerationPatcher.StructureDefinitions["Hut"].Shape);
-                Assert.All(placed, position => Assert.True(HasShapeAt(position, HutRows)));
+                Assert.All(placed, position => Assert.True(TestGame.HasShapeAt(position, HutRows)));
                 Assert.Equal(host.Run($"world {placed[0].x} {placed[0].y} 12"), client.Run($"world {placed[0].x} {placed[0].y} 12"));
 
                 // A game joining after the layer was made gets it straight from the host's answer.
@@ -200,7 +187,7 @@ namespace CustomStructures.Tests
                 client.Host.Step(5);
                 Assert.Contains("recovering 1 host placements", client.Output);
                 Assert.Equal("10.5,20.5", Locations("Hut"));
-                Assert.True(HasShapeAt(new Vector2(10.5f, 20.5f), HutRows));
+                Assert.True(TestGame.HasShapeAt(new Vector2(10.5f, 20.5f), HutRows));
             }
             finally
             {
@@ -290,7 +277,7 @@ namespace CustomStructures.Tests
                 Assert.Equal("Host spawned 'Hut'.", alerts[2]);
                 Assert.Contains(new Vector2(20.5f, 10.5f), ParseLocations(host.Query("Locations", "Hut")));
                 Assert.Contains(new Vector2(20.5f, 10.5f), ParseLocations(Locations("Hut")));
-                Assert.True(HasShapeAt(new Vector2(20.5f, 10.5f), HutRows));
+                Assert.True(TestGame.HasShapeAt(new Vector2(20.5f, 10.5f), HutRows));
 
                 // A structure the host lacks comes with the client's definition.
                 client.Run("tp -20.5 10.5");
@@ -299,7 +286,7 @@ namespace CustomStructures.Tests
                 client.Host.Step(5);
                 Assert.Equal("Host spawned 'Shed'.", alerts[3]);
                 Assert.Equal("-20.5,10.5", host.Query("Locations", "Shed"));
-                Assert.True(HasShapeAt(new Vector2(-20.5f, 10.5f), new[] { "KKK", "K.K" }));
+                Assert.True(TestGame.HasShapeAt(new Vector2(-20.5f, 10.5f), new[] { "KKK", "K.K" }));
             }
             finally
             {

@@ -1,7 +1,9 @@
 using System;
 using System.IO;
 using System.Text;
+using Custom_Structures;
 using Game;
+using UnityEngine;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -42,6 +44,19 @@ namespace CustomStructures.Tests
             int from = _output.GetStringBuilder().Length;
             Host.Execute(line);
             return _output.GetStringBuilder().ToString(from, _output.GetStringBuilder().Length - from);
+        }
+
+        /// <summary>True when the world holds the rows' blocks centred on the position ('.' cells are not checked).</summary>
+        public static bool HasShapeAt(Vector2 position, string[] rows)
+        {
+            var world = WorldGeneration.world;
+            var center = world.WorldToBlockPos(position);
+            int startX = center.x - rows[0].Length / 2, startY = center.y - rows.Length / 2;
+            for (int row = 0; row < rows.Length; row++)
+                for (int x = 0; x < rows[row].Length; x++)
+                    if (rows[row][x] != '.' && world.GetBlock(new Vector2Int(startX + x, startY + rows.Length - 1 - row)) != WorldGenerationPatcher.GlobalBlockMap[rows[row][x]])
+                        return false;
+            return true;
         }
 
         public void Dispose()

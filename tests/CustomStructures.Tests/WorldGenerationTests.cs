@@ -27,19 +27,6 @@ namespace CustomStructures.Tests
         private static List<Vector2> Locations(string id) =>
             WorldGenerationPatcher.StructureLocations.TryGetValue(id, out var list) ? list.ToList() : new List<Vector2>();
 
-        /// <summary>True when the world holds the rows' blocks centred on the position ('.' cells are not checked).</summary>
-        private static bool HasShapeAt(Vector2 position, string[] rows)
-        {
-            var world = WorldGeneration.world;
-            var center = world.WorldToBlockPos(position);
-            int startX = center.x - rows[0].Length / 2, startY = center.y - rows.Length / 2;
-            for (int row = 0; row < rows.Length; row++)
-                for (int x = 0; x < rows[row].Length; x++)
-                    if (rows[row][x] != '.' && world.GetBlock(new Vector2Int(startX + x, startY + rows.Length - 1 - row)) != WorldGenerationPatcher.GlobalBlockMap[rows[row][x]])
-                        return false;
-            return true;
-        }
-
         [Fact]
         public void J4_EachLayerGetsItsSpawnCountTimesTheMultiplier()
         {
@@ -49,7 +36,7 @@ namespace CustomStructures.Tests
             game.Run("startrun 7");
             game.Host.Step(5);
             Assert.Equal(3, Locations("Hut").Count);
-            Assert.All(Locations("Hut"), position => Assert.True(HasShapeAt(position, HutRows)));
+            Assert.All(Locations("Hut"), position => Assert.True(TestGame.HasShapeAt(position, HutRows)));
 
             game.Run("descend");
             game.Host.Step(5);
@@ -127,7 +114,7 @@ namespace CustomStructures.Tests
 
             Assert.Contains("Restoring 3 saved structure placement(s) for this layer.", game.Output);
             Assert.Equal(saved, Locations("Hut"));
-            Assert.All(saved, position => Assert.True(HasShapeAt(position, HutRows)));
+            Assert.All(saved, position => Assert.True(TestGame.HasShapeAt(position, HutRows)));
         }
 
         [Fact]
@@ -160,12 +147,12 @@ namespace CustomStructures.Tests
 
             Assert.Contains("Spawned 'Hut' at (0.00, 0.00) (middle)", game.Run("structure Hut middle"));
             game.Host.Step(2);
-            Assert.True(HasShapeAt(Vector2.zero, HutRows));
+            Assert.True(TestGame.HasShapeAt(Vector2.zero, HutRows));
 
             game.Run("tp 20.5 -3.5");
             game.Run("structure Hut player");
             game.Host.Step(2);
-            Assert.True(HasShapeAt(new Vector2(20.5f, -3.5f), HutRows));
+            Assert.True(TestGame.HasShapeAt(new Vector2(20.5f, -3.5f), HutRows));
 
             Assert.Contains("Structure 'Shed' not found!", game.Run("structure Shed"));
         }
