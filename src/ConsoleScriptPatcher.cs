@@ -8,7 +8,6 @@ using UnityEngine;
 
 namespace Custom_Structures;
 
-[HarmonyPatch]
 internal class ConsoleScriptPatcher
 {
     private static ManualLogSource Logger;

@@ -20,6 +20,7 @@ namespace CustomStructures.Tests
             Assert.Equal(
                 new[] { "morestructures.enabled", "morestructures.vanillaStructureMultiplier", "morestructures.spawnInDebug", "morestructures.hideMenuButton", "morestructures.allowCommandTriggers" },
                 ModOptionsRegistry.InTab("Custom Structures").Select(o => o.Key));
+            Assert.Single(ConsoleScript.Commands, c => c.name == "structure");
         }
 
         [Fact]
