@@ -286,9 +286,14 @@ namespace Custom_Structures
             StructureLocations.Clear();
             SeededRandom.InitializeForStructures();
             ModEnabled = PlayerPrefs.GetInt("MoreStructures_Enabled", 1) == 1;
-            if (!ModEnabled || (__instance.debugWorld && !SpawnInDebugWorld)) return;
-
             MoreStructuresMpCompat.PrepareForWorldGeneration(__instance);
+            if (!ModEnabled || (__instance.debugWorld && !SpawnInDebugWorld))
+            {
+                // A host still tells its clients that this layer has no structures.
+                MoreStructuresMpCompat.SendGeneratedStructuresToClients(__instance, new List<MoreStructuresMpCompat.StructurePlacementSync>());
+                return;
+            }
+
             WorldLayerDef worldLayer = SelectWorldLayer(__instance);
             if (worldLayer != null) ApplyWorldLayer(__instance, worldLayer);
 
@@ -418,7 +423,12 @@ namespace Custom_Structures
             if (WorldLayerSelections.TryGetValue(key, out WorldLayerDef picked)) return picked;
             if (WorldLayers.TryGetValue(world.biomeDepth, out List<WorldLayerDef> candidates) && candidates != null && candidates.Count > 0)
             {
-                float roll = SeededRandom.Range(0f, Mathf.Max(100f, candidates.Sum(candidate => candidate.OverridePercent)));
+                float roll;
+                // Rolled under the layer's own seed, so the pick never uses up the structures' stream.
+                using (SeededRandom.PushOverride(unchecked((world.seed * 31 + world.biomeDepth) * 31 + world.totalTraveled)))
+                {
+                    roll = SeededRandom.Range(0f, Mathf.Max(100f, candidates.Sum(candidate => candidate.OverridePercent)));
+                }
                 foreach (var candidate in candidates)
                 {
                     if (roll < candidate.OverridePercent)

@@ -121,16 +121,20 @@ namespace CustomStructures.Tests
         public void J12_TheSameQolSeedGivesTheSamePlacements()
         {
             if (Isolated.Run()) return;
-            using var game = StartGame(withQol: true);
+            using var game = new TestGame();
+            game.AddStructureFile("hut.txt", Hut);
+            // A world layer for the first layer is picked from its own seed, not from the structures' stream.
+            game.AddStructureFile("layer.ms2.json", @"{""metadata"":{""schemaVersion"":4,""name"":""L"",""layoutMode"":""layer""},""customWorldLayer"":{""targetLayer"":1,""baseLayer"":1}}");
+            game.Host.Start(withQol: true);
 
             game.Run("seed 42");
-            game.Run("startrun");
+            game.Run("startrun 5");
             game.Host.Step(5);
             var first = Locations("Hut");
 
             game.Run("menu");
             game.Run("seed 42");
-            game.Run("startrun");
+            game.Run("startrun 5");
             game.Host.Step(5);
 
             Assert.Equal(3, first.Count);
