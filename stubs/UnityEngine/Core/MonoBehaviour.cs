@@ -49,13 +49,6 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) => this.seconds = seconds;
     }
 
-    public sealed class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        private readonly float _until;
-        public WaitForSecondsRealtime(float time) => _until = Time.realtimeSinceStartup + time;
-        public override bool keepWaiting => Time.realtimeSinceStartup < _until;
-    }
-
     public sealed class WaitForEndOfFrame : YieldInstruction { }
 
     public abstract class CustomYieldInstruction : IEnumerator
@@ -71,13 +64,6 @@ namespace UnityEngine
         private readonly Func<bool> _predicate;
         public WaitUntil(Func<bool> predicate) => _predicate = predicate;
         public override bool keepWaiting => !_predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> _predicate;
-        public WaitWhile(Func<bool> predicate) => _predicate = predicate;
-        public override bool keepWaiting => _predicate();
     }
 
     /// <summary>An operation that finishes later; the frame loop resumes coroutines waiting on it once isDone.</summary>

@@ -131,10 +131,6 @@ namespace UnityEngine
             return rotation * new Vector3(vector.x * s.x, vector.y * s.y, vector.z * s.z);
         }
 
-        public void Rotate(Vector3 eulers) => localRotation = localRotation * Quaternion.Euler(eulers);
-
-        public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
-
         public Transform Find(string n)
         {
             var current = this;

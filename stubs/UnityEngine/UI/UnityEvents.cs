@@ -14,8 +14,6 @@ namespace UnityEngine.Events
 
         public void AddListener(UnityAction call) => _listeners.Add(call);
 
-        public void RemoveListener(UnityAction call) => _listeners.Remove(call);
-
         public void RemoveAllListeners() => _listeners.Clear();
 
         public void Invoke()
@@ -29,8 +27,6 @@ namespace UnityEngine.Events
         private readonly List<UnityAction<T0>> _listeners = new();
 
         public void AddListener(UnityAction<T0> call) => _listeners.Add(call);
-
-        public void RemoveListener(UnityAction<T0> call) => _listeners.Remove(call);
 
         public void RemoveAllListeners() => _listeners.Clear();
 
