@@ -17,10 +17,10 @@ namespace CustomStructures.Tests
         internal const string TowerV2 = @"{""width"":3,""height"":2,""metadata"":{""schemaVersion"":4,""name"":""Stone Tower""},""layers"":[{""kind"":""fg"",""rows"":[""#.#"",""###""]}]}";
 
         /// <summary>Starts the catalog server on a folder in the game's root and maps the plug-in's web addresses to it.</summary>
-        internal static CatalogServer Serve(TestGame game)
+        internal static CatalogServer Serve(TestGame game, string tag = "v1.4.0")
         {
             Directory.CreateDirectory(Path.Combine(game.Host.Root, "catalog"));
-            var server = new CatalogServer(Path.Combine(game.Host.Root, "catalog"), 0, "v1.4.0");
+            var server = new CatalogServer(Path.Combine(game.Host.Root, "catalog"), 0, tag);
             Environment.SetEnvironmentVariable("UNITY_URL_MAP", $"https://firestore.googleapis.com/={server.BaseUrl};https://releases.example/={server.BaseUrl}");
             return server;
         }

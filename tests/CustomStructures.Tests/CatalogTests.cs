@@ -7,35 +7,13 @@ using BepInEx.Logging;
 using Catalog;
 using Custom_Structures;
 using Xunit;
+using static CustomStructures.Tests.BrowserTests;
 
 namespace CustomStructures.Tests
 {
     public class CatalogTests
     {
         private const string DefaultCatalogUrl = "https://firestore.googleapis.com/v1/projects/YOUR_PROJECT_ID/databases/(default)/documents/published_levels?pageSize=30&orderBy=score%20desc&key=YOUR_API_KEY";
-        private const string TowerV2 = @"{""width"":3,""height"":2,""metadata"":{""schemaVersion"":4,""name"":""Stone Tower""},""layers"":[{""kind"":""fg"",""rows"":[""#.#"",""###""]}]}";
-
-        /// <summary>Starts the catalog server on a folder in the game's root and maps the plug-in's web addresses to it.</summary>
-        private static CatalogServer Serve(TestGame game, string tag = null)
-        {
-            Directory.CreateDirectory(Path.Combine(game.Host.Root, "catalog"));
-            var server = new CatalogServer(Path.Combine(game.Host.Root, "catalog"), 0, tag);
-            Environment.SetEnvironmentVariable("UNITY_URL_MAP", $"https://firestore.googleapis.com/={server.BaseUrl};https://releases.example/={server.BaseUrl}");
-            return server;
-        }
-
-        private static string Legacy(string name) =>
-            "StructureDefinitions[\"" + name + "\"] = new StructureDef {\n  SpawnCounts = new int[] { 2, 1 },\n  Shape = new string[] { \"#0#\", \"#*.\" }\n};";
-
-        private static void Publish(CatalogServer server, string id, string name, string author, int score, string code = null, string extension = ".txt")
-        {
-            File.WriteAllText(Path.Combine(server.Folder, id + extension), code ?? Legacy(name));
-            File.WriteAllText(Path.Combine(server.Folder, id + ".info"), $"name={name}\nauthor={author}\nscore={score}\ncreatedAt=2024-05-01T12:00:00Z\n");
-        }
-
-        /// <summary>Runs frames (in real time, so web requests can finish) until the condition holds.</summary>
-        private static bool StepUntil(TestGame game, Func<bool> condition) =>
-            game.Host.StepUntil(() => { Thread.Sleep(1); return condition(); });
 
         /// <summary>Calls the plug-in and runs frames until its callback answers.</summary>
         private static (bool, string) Await(TestGame game, Action<Action<bool, string>> call)

@@ -30,20 +30,13 @@ namespace CustomStructures.Tests
 
         private static readonly string[] HutRows = { "EEEEE", "E...E", "EEEEE" };
 
-        /// <summary>A game started with KrokMp, in this load context.</summary>
+        /// <summary>A game started with KrokMp, in this process.</summary>
         private static TestGame StartGame(params (string File, string Text)[] files)
         {
             var game = new TestGame();
-            foreach (var (file, text) in files) AddFile(game, file, text);
+            foreach (var (file, text) in files) game.AddStructureFile(file, text);
             game.Host.Start(withKrokMp: true);
             return game;
-        }
-
-        /// <summary>Writes a file into the game's Structures folder (or a folder in it).</summary>
-        public static void AddFile(TestGame game, string file, string text)
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(game.Host.StructuresFolder, file)));
-            game.AddStructureFile(file, text);
         }
 
         /// <summary>Another game started with KrokMp, in a process of its own.</summary>
@@ -68,7 +61,7 @@ namespace CustomStructures.Tests
             return condition();
         }
 
-        // Queries, run in the game's own load context (a peer runs them through Query).
+        // Queries, run in the game's own process (a peer runs them through Query).
 
         /// <summary>The positions where a structure was placed in this layer, "x,y;x,y".</summary>
         public static string Locations(string id) =>
@@ -548,7 +541,7 @@ namespace CustomStructures.Tests
         }
     }
 
-    /// <summary>A peer in another load context, seen from this one (its members take and give plain values only).</summary>
+    /// <summary>A peer in another process, seen from this one (its members take and give plain values only).</summary>
     public sealed class Remote : IDisposable
     {
         public readonly dynamic Peer;
@@ -571,7 +564,7 @@ namespace CustomStructures.Tests
     }
 
     /// <summary>
-    /// A game in a load context of its own beside the test's game: it is driven through plain values, and
+    /// A game in a process of its own beside the test's game: it is driven through plain values, and
     /// its output goes to its own writer while it runs.
     /// </summary>
     public sealed class Peer : IDisposable
@@ -589,7 +582,7 @@ namespace CustomStructures.Tests
 
         public string Output => _game.Output;
 
-        public void AddStructureFile(string name, string text) => MultiplayerTests.AddFile(_game, name, text);
+        public void AddStructureFile(string name, string text) => _game.AddStructureFile(name, text);
 
         public void Start() => In(() => _game.Host.Start(withKrokMp: true));
 

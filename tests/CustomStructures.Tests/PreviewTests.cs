@@ -109,7 +109,6 @@ namespace CustomStructures.Tests
                 Camera.onPostRender -= seen;
             }
 
-            // Overlays are centred in their cell and scaled to 8 sprite pixels a cell.
             // Overlays are centred in their cell and scaled to 8 sprite pixels a cell; the scrap item has no sprite of
             // its own, and its nearest name is the scrap eater's.
             Assert.Equal(new[]

@@ -26,11 +26,7 @@ namespace CustomStructures.Tests
         private static TestGame Start(string structure, params (string File, string Text)[] files)
         {
             var game = new TestGame();
-            foreach (var (file, text) in files)
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(game.Host.StructuresFolder, file)));
-                game.AddStructureFile(file, text);
-            }
+            foreach (var (file, text) in files) game.AddStructureFile(file, text);
             game.Host.Start();
             game.Run("startrun 5");
             game.Host.Step(2);

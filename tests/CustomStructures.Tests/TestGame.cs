@@ -31,11 +31,12 @@ namespace CustomStructures.Tests
 
         public string Output => _output.ToString();
 
-        /// <summary>Writes a file into the game's Structures folder before or after the start.</summary>
+        /// <summary>Writes a file into the game's Structures folder (or a folder in it) before or after the start.</summary>
         public void AddStructureFile(string fileName, string text)
         {
-            Directory.CreateDirectory(Host.StructuresFolder);
-            File.WriteAllText(Path.Combine(Host.StructuresFolder, fileName), text);
+            string path = Path.Combine(Host.StructuresFolder, fileName);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, text);
         }
 
         /// <summary>Runs one input line and returns what it printed.</summary>

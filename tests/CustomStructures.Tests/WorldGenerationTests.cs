@@ -201,9 +201,6 @@ namespace CustomStructures.Tests
         [Fact]
         public void ApplyMultiplierTurnsTheFractionIntoAChance()
         {
-            if (Isolated.Run()) return;
-            using var game = StartGame();
-
             Assert.Equal(6, WorldGenerationPatcher.ApplyMultiplier(3, 2f));
             Assert.Equal(0, WorldGenerationPatcher.ApplyMultiplier(5, 0f));
             using (SeededRandom.PushOverride(5))
