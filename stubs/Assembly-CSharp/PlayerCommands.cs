@@ -11,11 +11,7 @@ public static class PlayerCommands
         ConsoleScript.Commands.Add(new Command("climb", "Climbs the ladder or rope in reach: climb <up|down|stop>", args =>
         {
             console.CheckArgumentCount(args, 1);
-            Body body = PlayerCamera.main != null ? PlayerCamera.main.body : null;
-            if (body == null)
-            {
-                throw new Exception("There is no player.");
-            }
+            Body body = RequireBody();
             switch (args[1].ToLowerInvariant())
             {
                 case "up":
@@ -34,5 +30,15 @@ public static class PlayerCommands
                     throw new Exception("Usage: climb <up|down|stop>");
             }
         }));
+    }
+
+    internal static Body RequireBody()
+    {
+        Body body = PlayerCamera.main != null ? PlayerCamera.main.body : null;
+        if (body == null)
+        {
+            throw new Exception("There is no player.");
+        }
+        return body;
     }
 }

@@ -126,7 +126,7 @@ public static class Prefabs
     }
 
     /// <summary>A building prefab (sprite, collider and BuildingEntity) with its name and description texts.</summary>
-    private static GameObject AddBuilding(string id, string fullName, string description, string path = null)
+    internal static GameObject AddBuilding(string id, string fullName, string description, string path = null)
     {
         GameObject prefab = AddSprited(path ?? id, id);
         prefab.AddComponent<BoxCollider2D>();
@@ -136,7 +136,7 @@ public static class Prefabs
         return prefab;
     }
 
-    private static GameObject AddSprited(string path, string spriteName, int width = 16, int height = 16, float pixelsPerUnit = 16f)
+    internal static GameObject AddSprited(string path, string spriteName, int width = 16, int height = 16, float pixelsPerUnit = 16f)
     {
         GameObject prefab = GameObject.StandInAsset(spriteName);
         prefab.AddComponent<SpriteRenderer>().sprite = MakeSprite(spriteName, width, height, pixelsPerUnit);

@@ -16,46 +16,28 @@ public static class SignalParts
         LayerMask.StandInSetLayerName(11, "Limb");
         LayerMask.StandInSetLayerName(12, "Body");
 
-        Sprited("stoneplant");
-        GameObject button = Sprited("lifepodbutton");
+        Prefabs.AddSprited("stoneplant", "stoneplant");
+        GameObject button = Prefabs.AddSprited("lifepodbutton", "lifepodbutton");
         button.AddComponent<BoxCollider2D>();
         button.AddComponent<UsableObject>();
         button.AddComponent<LifepodButton>();
-        GameObject terminal = Building("bioterminal", "Bio Terminal", "It reads who touches it.");
+        GameObject terminal = Prefabs.AddBuilding("bioterminal", "Bio Terminal", "It reads who touches it.");
         terminal.AddComponent<UsableObject>();
         terminal.AddComponent<BioTerminalScript>();
-        GameObject eater = Building("scrapeater", "Scrap Eater", "It eats scrap lying around it.");
+        GameObject eater = Prefabs.AddBuilding("scrapeater", "Scrap Eater", "It eats scrap lying around it.");
         eater.AddComponent<UsableObject>();
         eater.AddComponent<ScrapEaterScript>();
-        Building("reinforceddoor", "Reinforced Door", "A heavy door.");
-        Building("lifepodshower", "Lifepod Shower", "Washes whoever stands in it.").AddComponent<LifepodShower>();
-        Building("lifepodpump", "Lifepod Pump", "Pumps liquid out of the lifepod.").AddComponent<LifepodPump>();
-        Building("turret", "Turret", "It beeps, then shoots.").AddComponent<TurretScript>();
-        Building("landmine", "Landmine", "Do not step on it.").AddComponent<MineScript>();
-        // The gunmine is a landmine that shoots.
-        GameObject gunmine = Building("landmine", "Landmine", "Do not step on it.", "gunmine");
+        Prefabs.AddBuilding("reinforceddoor", "Reinforced Door", "A heavy door.");
+        Prefabs.AddBuilding("lifepodshower", "Lifepod Shower", "Washes whoever stands in it.").AddComponent<LifepodShower>();
+        Prefabs.AddBuilding("lifepodpump", "Lifepod Pump", "Pumps liquid out of the lifepod.").AddComponent<LifepodPump>();
+        Prefabs.AddBuilding("turret", "Turret", "It beeps, then shoots.").AddComponent<TurretScript>();
+        Prefabs.AddBuilding("landmine", "Landmine", "Do not step on it.").AddComponent<MineScript>();
+        // The gunmine is a landmine that shoots (its object and sprite are named gunmine).
+        GameObject gunmine = Prefabs.AddSprited("gunmine", "gunmine");
+        gunmine.AddComponent<BoxCollider2D>();
+        gunmine.AddComponent<BuildingEntity>().id = "landmine";
         gunmine.AddComponent<GunmineScript>();
         gunmine.AddComponent<ParticleSystem>();
-    }
-
-    private static GameObject Building(string id, string fullName, string description, string path = null)
-    {
-        GameObject prefab = Sprited(path ?? id);
-        prefab.AddComponent<BoxCollider2D>();
-        prefab.AddComponent<BuildingEntity>().id = id;
-        Locale.currentLang.buildings[id] = fullName;
-        Locale.currentLang.buildings[id + "dsc"] = description;
-        return prefab;
-    }
-
-    private static GameObject Sprited(string path)
-    {
-        GameObject prefab = GameObject.StandInAsset(path);
-        Sprite sprite = Sprite.Create(new Texture2D(16, 16, TextureFormat.RGBA32, false), new Rect(0f, 0f, 16f, 16f), new Vector2(0.5f, 0.5f), 16f);
-        sprite.name = path;
-        prefab.AddComponent<SpriteRenderer>().sprite = sprite;
-        Resources.StandInRegister(path, prefab);
-        return prefab;
     }
 
     /// <summary>The player's reach for picking up an item.</summary>
@@ -77,7 +59,7 @@ public static class SignalParts
         ConsoleScript.Commands.Add(new Command("hold", "Picks up the nearest item with that id within reach into the hand: hold <itemId>", args =>
         {
             console.CheckArgumentCount(args, 1);
-            Body body = RequireBody();
+            Body body = PlayerCommands.RequireBody();
             Item item = UnityEngine.Object.FindObjectsOfType<Item>()
                 .Where(i => string.Equals(i.id, args[1], StringComparison.OrdinalIgnoreCase) && !body.hands.Contains(i))
                 .OrderBy(i => Vector2.Distance(i.transform.position, body.transform.position))
@@ -93,7 +75,7 @@ public static class SignalParts
         }));
         ConsoleScript.Commands.Add(new Command("useitem", "Uses the held item: with a left click, or from the inventory: useitem [click|inventory]", args =>
         {
-            Body body = RequireBody();
+            Body body = PlayerCommands.RequireBody();
             if (!body.HoldingItem(body.handSlot))
             {
                 throw new Exception("Nothing in hand.");
@@ -122,15 +104,5 @@ public static class SignalParts
         }
         Input.StandInSetMousePosition(camera.WorldToScreenPoint(at));
         return at;
-    }
-
-    private static Body RequireBody()
-    {
-        Body body = PlayerCamera.main != null ? PlayerCamera.main.body : null;
-        if (body == null)
-        {
-            throw new Exception("There is no player.");
-        }
-        return body;
     }
 }

@@ -52,15 +52,18 @@ namespace Game
             GameCommands.Register();
             if (withCuCoreLib) CUCoreLib.Registries.ModOptionsCommand.Register();
             if (withKrokMp) KrokMpCommands.Register();
-            if (withQol)
-                ConsoleScript.Commands.Add(new Command("seed", "QoL: makes the next runs seeded: seed <number>", args =>
-                {
-                    QoL_Unknown.SeedManager.SetSeed(int.Parse(args[1], System.Globalization.CultureInfo.InvariantCulture));
-                    ConsoleScript.instance.LogToConsole("Seed set to " + args[1] + ".");
-                }));
+            if (withQol) ConsoleScript.Commands.Add(new Command("seed", "QoL: makes the next runs seeded: seed <number>", Seed));
 
             Scenes.LoadMainMenu();
             Step();
+        }
+
+        /// <summary>The QoL seed command.</summary>
+        private static void Seed(string[] args)
+        {
+            ConsoleScript.instance.CheckArgumentCount(args, 1);
+            QoL_Unknown.SeedManager.SetSeed(int.Parse(args[1], System.Globalization.CultureInfo.InvariantCulture));
+            ConsoleScript.instance.LogToConsole("Seed set to " + args[1] + ".");
         }
 
         private void InstallPlugin()

@@ -19,8 +19,6 @@ namespace Game
 {
     public static class ScreenInput
     {
-        private static readonly Regex Tag = new("<[^<>]+>");
-
         /// <summary>Splits a line into words; double quotes keep spaces inside a word.</summary>
         public static List<string> Words(string line)
         {
@@ -110,12 +108,15 @@ namespace Game
         private static List<GameObject> OnScreen()
         {
             var list = new List<GameObject>();
-            foreach (var canvas in UnityEngine.StandIn.Engine.Roots()
-                         .Select(r => r.GetComponent<Canvas>()).Where(c => c != null && c.isActiveAndEnabled)
-                         .OrderByDescending(c => c.sortingOrder))
-                Walk(canvas.transform, list);
+            foreach (var canvas in Canvases()) Walk(canvas.transform, list);
             return list;
         }
+
+        /// <summary>The active screen-space canvases, topmost first.</summary>
+        private static IEnumerable<Canvas> Canvases() =>
+            UnityEngine.StandIn.Engine.Roots()
+                .Select(r => r.GetComponent<Canvas>()).Where(c => c != null && c.isActiveAndEnabled)
+                .OrderByDescending(c => c.sortingOrder);
 
         private static void Walk(Transform t, List<GameObject> list)
         {
@@ -129,9 +130,9 @@ namespace Game
         private static string Shown(GameObject go)
         {
             var tmp = go.GetComponent<TMP_Text>();
-            if (tmp != null) return Tag.Replace(tmp.text, "");
+            if (tmp != null) return TMP_Text.StandInStripTags(tmp.text);
             var text = go.GetComponent<Text>();
-            return text != null ? Tag.Replace(text.text, "") : null;
+            return text != null ? TMP_Text.StandInStripTags(text.text) : null;
         }
 
         /// <summary>Finds the target and the screen point to act on.</summary>
@@ -163,7 +164,7 @@ namespace Game
             foreach (var go in texts)
             {
                 var text = go.GetComponent<TMP_Text>();
-                int at = text != null ? Tag.Replace(text.text, "").IndexOf(part, StringComparison.OrdinalIgnoreCase) : -1;
+                int at = text != null ? TMP_Text.StandInStripTags(text.text).IndexOf(part, StringComparison.OrdinalIgnoreCase) : -1;
                 if (at < 0 || part.Length == 0) continue;
                 var info = text.textInfo;
                 var first = info.characterInfo[at];
@@ -184,10 +185,7 @@ namespace Game
         public static string PrintScreen()
         {
             var sb = new StringBuilder();
-            foreach (var canvas in UnityEngine.StandIn.Engine.Roots()
-                         .Select(r => r.GetComponent<Canvas>()).Where(c => c != null && c.isActiveAndEnabled)
-                         .OrderByDescending(c => c.sortingOrder))
-                Print(canvas.transform, 0, sb);
+            foreach (var canvas in Canvases()) Print(canvas.transform, 0, sb);
             return sb.ToString();
         }
 

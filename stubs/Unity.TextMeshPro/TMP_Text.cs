@@ -49,6 +49,10 @@ namespace TMPro
         private const float CharacterWidth = 0.5f;
         private const float LineHeight = 1.2f;
         private static readonly Regex Tag = new("<[^<>]+>");
+
+        /// <summary>The text without its rich-text tags (for the start's screen verbs).</summary>
+        public static string StandInStripTags(string text) => Tag.Replace(text, "");
+
         private string _text = "";
 
         public virtual string text

@@ -124,19 +124,43 @@ namespace CustomStructures.Tests
             }
         }
 
+        [Fact]
+        public void AHostWithCustomStructuresOffSendsItsClientsAnEmptyLayer()
+        {
+            if (Isolated.Run()) return;
+            var host = StartPeer(("hut.txt", Hut));
+            using var client = StartGame(("hut.txt", Hut));
+            try
+            {
+                host.Run("togglemorestructures false");
+                Session.Join(host.HostSession());
+                host.Run("startrun 7");
+
+                Assert.True(Until(client, host, () => WorldGeneration.world != null && WorldGeneration.world.seed == 7));
+                Until(client, host, () => false, 100);
+                // Longer than the client's 90 s wait for the host's placements.
+                client.Host.Step(5500);
+                Assert.Equal("", Locations("Hut"));
+                Assert.DoesNotContain("did not arrive in time", client.Output);
+                Assert.DoesNotContain("The host sent no structures", client.Output);
+            }
+            finally
+            {
+                host.Dispose();
+                MultiplayerApi.StandInStop();
+            }
+        }
+
         private const string WorldgenRequest = "morestructures.worldgen.request";
         private const string WorldgenResponse = "morestructures.worldgen.response";
 
         /// <summary>Runs frames of the game (with a moment for the connection) until the condition holds.</summary>
-        private static bool Settle(TestGame game, Func<bool> condition, int frames = 1000)
-        {
-            for (int i = 0; i < frames && !condition(); i++)
+        private static bool Settle(TestGame game, Func<bool> condition, int frames = 1000) =>
+            game.Host.StepUntil(() =>
             {
-                game.Host.Step();
                 Thread.Sleep(1);
-            }
-            return condition();
-        }
+                return condition();
+            }, frames);
 
         private static int Count(string text, string part) => (text.Length - text.Replace(part, "").Length) / part.Length;
 
@@ -492,15 +516,16 @@ namespace CustomStructures.Tests
         /// <summary>Runs the game's frames until a message on the channel arrives from it, and returns that.</summary>
         public JObject Take(TestGame game, string channel)
         {
-            for (int i = 0; i < 1000; i++)
+            JObject taken = null;
+            game.Host.StepUntil(() =>
             {
-                if (_client == null && _listener.Pending()) Accept();
-                while (_received.TryDequeue(out var message))
-                    if ((string)message["channel"] == channel) return message;
-                game.Host.Step();
                 Thread.Sleep(1);
-            }
-            throw new TimeoutException("Nothing came on " + channel + ".");
+                if (_client == null && _listener.Pending()) Accept();
+                while (taken == null && _received.TryDequeue(out var message))
+                    if ((string)message["channel"] == channel) taken = message;
+                return taken != null;
+            }, 1000);
+            return taken ?? throw new TimeoutException("Nothing came on " + channel + ".");
         }
 
         public void Reply(JObject request, JToken payload) => Write(new JObject { ["type"] = "reply", ["id"] = request["id"], ["payload"] = payload });

@@ -30,7 +30,7 @@ namespace CUCoreLib.Registries
                     throw new Exception("Usage: modoptions set <key> <value>");
                 ModOptionDefinition option = ModOptionsRegistry.Options.FirstOrDefault(o => o.Key == args[2])
                     ?? throw new Exception("No option '" + args[2] + "'.");
-                if (!option.Set(args[3]))
+                if (!ModOptionsRegistry.Set(args[2], args[3]))
                     throw new Exception("'" + args[3] + "' is not a value for " + option.Label + ".");
                 console.LogToConsole(option.Label + ": " + option.DisplayValue);
                 return;

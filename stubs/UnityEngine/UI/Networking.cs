@@ -17,8 +17,6 @@ namespace UnityEngine.Networking
     {
         public byte[] data { get; protected set; }
 
-        public string contentType { get; set; }
-
         public void Dispose() { }
     }
 
@@ -144,8 +142,6 @@ namespace UnityEngine.Networking
                     message.Headers.TryAddWithoutValidation(header.Key, header.Value);
                 }
             }
-            if (message.Content != null && message.Content.Headers.ContentType == null && uploadHandler?.contentType != null)
-                message.Content.Headers.TryAddWithoutValidation("Content-Type", uploadHandler.contentType);
             return message;
         }
 
