@@ -6,19 +6,14 @@ namespace BepInEx
 {
     public static class Paths
     {
-        public static string GameRootPath { get; private set; }
-        public static string BepInExRootPath { get; private set; }
         public static string PluginPath { get; private set; }
-        public static string ConfigPath { get; private set; }
         public static string CachePath { get; private set; }
 
         public static void StandInSetGameRoot(string root)
         {
-            GameRootPath = Path.GetFullPath(root);
-            BepInExRootPath = Path.Combine(GameRootPath, "BepInEx");
-            PluginPath = Path.Combine(BepInExRootPath, "plugins");
-            ConfigPath = Path.Combine(BepInExRootPath, "config");
-            CachePath = Path.Combine(BepInExRootPath, "cache");
+            string bepInExRoot = Path.Combine(Path.GetFullPath(root), "BepInEx");
+            PluginPath = Path.Combine(bepInExRoot, "plugins");
+            CachePath = Path.Combine(bepInExRoot, "cache");
         }
     }
 }

@@ -31,7 +31,6 @@ namespace TMPro
         public char character;
         public int index;
         public bool isVisible;
-        public int lineNumber;
         /// <summary>Corners of the character's box in the text's local space.</summary>
         public Vector3 bottomLeft;
         public Vector3 topRight;
@@ -40,7 +39,6 @@ namespace TMPro
     public class TMP_TextInfo
     {
         public int characterCount;
-        public int lineCount;
         public TMP_CharacterInfo[] characterInfo = new TMP_CharacterInfo[0];
     }
 
@@ -100,14 +98,13 @@ namespace TMPro
                         character = c,
                         index = characters.Count,
                         isVisible = !char.IsWhiteSpace(c),
-                        lineNumber = line,
                         bottomLeft = new Vector3(x, top - height, 0f),
                         topRight = new Vector3(x + width, top, 0f)
                     });
                     if (c == '\n') { line++; column = 0; }
                     else column++;
                 }
-                return new TMP_TextInfo { characterCount = characters.Count, lineCount = line + 1, characterInfo = characters.ToArray() };
+                return new TMP_TextInfo { characterCount = characters.Count, characterInfo = characters.ToArray() };
             }
         }
 

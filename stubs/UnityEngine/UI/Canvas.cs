@@ -67,11 +67,7 @@ namespace UnityEngine
 
     public sealed class CanvasRenderer : Component
     {
-        private float _alpha = 1f;
-
-        public void SetAlpha(float alpha) => _alpha = alpha;
-
-        public float GetAlpha() => _alpha;
+        public void SetAlpha(float alpha) { }
     }
 
     public static class RectTransformUtility
