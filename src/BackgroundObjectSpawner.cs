@@ -151,9 +151,9 @@ namespace Custom_Structures
                 UnityEngine.Object.DestroyImmediate(component);
             }
 
-            foreach (Transform child in cachedSpawnTemplate.transform)
+            for (int i = cachedSpawnTemplate.transform.childCount - 1; i >= 0; i--)
             {
-                UnityEngine.Object.DestroyImmediate(child.gameObject);
+                UnityEngine.Object.DestroyImmediate(cachedSpawnTemplate.transform.GetChild(i).gameObject);
             }
 
             return cachedSpawnTemplate;

@@ -78,12 +78,12 @@ namespace Custom_Structures
             var entityMap = BuildLegacyEntityMap(code);
             var traderEntityMap = BuildLegacyTraderMarkerMap(entityMap);
             var sequentialItems = BuildLegacySequentialItems(code);
-            var precisePlacements = BuildLegacyPreciseMap(code, shapeRows.Max(r => r?.Length ?? 0));
 
             int width = Math.Max(shapeRows.Max(r => r?.Length ?? 0), bgRows.Length > 0 ? bgRows.Max(r => r?.Length ?? 0) : 0);
             int height = Math.Max(shapeRows.Length, bgRows.Length);
             width = Math.Max(1, width);
             height = Math.Max(1, height);
+            var precisePlacements = BuildLegacyPreciseMap(code, width);
 
             var fg = CreateEmptyGrid(width, height);
             var bg = CreateEmptyGrid(width, height);

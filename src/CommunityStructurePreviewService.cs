@@ -275,8 +275,10 @@ namespace Custom_Structures
                 _pendingKeys.Remove(request.Key);
                 // The marker texture is cached under the same key as a real render but is not
                 // written to disk. This key is not rendered again until the memory cache is
-                // trimmed or invalidated.
-                _memoryCache[request.Key] = fallback;
+                // trimmed or invalidated. A marker for a palette not ready yet is not cached, so a
+                // later request renders once the palette is ready.
+                if (runtimeFailureReason != PaletteNotReadyReason)
+                    _memoryCache[request.Key] = fallback;
                 request.Callback?.Invoke(fallback);
                 yield return null;
             }

@@ -141,6 +141,10 @@ internal sealed class MainMenuStructureBrowserButtonRunner : MonoBehaviour
 
         var backMountains = menuBackground.Find(BackMountainsName);
         var midMountains = menuBackground.Find(MidMountainsName);
+        if (backMountains == null || midMountains == null)
+        {
+            return false;
+        }
 
         var existing = menuBackground.Find(NewButtonName);
         // Look up by name, so running setup again reuses the button and all its children instead

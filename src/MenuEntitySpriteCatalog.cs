@@ -94,7 +94,7 @@ namespace Custom_Structures
             for (int i = 0; i < candidates.Count; i++)
             {
                 var candidate = candidates[i];
-                if (_resolvedById != null && _resolvedById.TryGetValue(candidate, out var resolved))
+                if (_resolvedById != null && _resolvedById.TryGetValue(candidate, out var resolved) && resolved != null)
                 {
                     // Stores the hit under this id as well, so the next call stops at the first
                     // cache check.

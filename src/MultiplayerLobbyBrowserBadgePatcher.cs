@@ -254,7 +254,7 @@ internal static class MultiplayerLobbyBrowserBadgePatcher
 
     private static bool LobbyHasCustomStructuresFlag(object lobby)
     {
-        object metadata = lobbyMetadataField?.GetValue(lobby);
+        object metadata = lobby != null ? lobbyMetadataField?.GetValue(lobby) : null;
         if (metadata == null)
             return false;
 

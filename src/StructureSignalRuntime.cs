@@ -1952,7 +1952,7 @@ namespace Custom_Structures
             Component component = string.IsNullOrWhiteSpace(componentName) ? null : FindComponent(target, componentName);
             if (component != null)
             {
-                MethodInfo method = component.GetType().GetMethod(methodName, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.IgnoreCase);
+                MethodInfo method = component.GetType().GetMethod(methodName, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.IgnoreCase, null, Type.EmptyTypes, null);
                 if (method != null && method.GetParameters().Length == 0)
                 {
                     method.Invoke(component, null);
@@ -1970,7 +1970,7 @@ namespace Custom_Structures
                     continue;
                 }
 
-                MethodInfo method = candidate.GetType().GetMethod(methodName, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.IgnoreCase);
+                MethodInfo method = candidate.GetType().GetMethod(methodName, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.IgnoreCase, null, Type.EmptyTypes, null);
                 if (method != null && method.GetParameters().Length == 0)
                 {
                     method.Invoke(candidate, null);

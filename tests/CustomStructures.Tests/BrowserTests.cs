@@ -89,6 +89,18 @@ namespace CustomStructures.Tests
             game.Run("modoptions set morestructures.hideMenuButton false");
             game.Run("wait 2");
             Assert.Equal(1, GameObject.Find("Canvas/MenuBackground").transform.Cast<Transform>().Count(t => t.name == "MoreStructures_StructureBrowserButton"));
+
+            // A mountain layer not made yet: the picture waits for it.
+            game.Run("modoptions set morestructures.hideMenuButton true");
+            game.Run("wait 2");
+            var mid = background.Find("MidMountains");
+            mid.name = "Later";
+            game.Run("modoptions set morestructures.hideMenuButton false");
+            game.Run("wait 2");
+            Assert.Null(background.Find("MoreStructures_StructureBrowserButton"));
+            mid.name = "MidMountains";
+            game.Run("wait 2");
+            Assert.NotNull(background.Find("MoreStructures_StructureBrowserButton/AdaptiveClickable"));
         }
 
         [Fact]

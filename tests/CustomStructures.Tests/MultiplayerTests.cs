@@ -489,6 +489,9 @@ namespace CustomStructures.Tests
                 game.Run("serverbrowser");
                 string drawn = game.Run("wait 2");
                 Assert.Equal($"[GUI] Server {port}\n[GUI] Layer 1+\n[GUI] Elsewhere\n[GUI] Layer 2\n[GUI] Server {port}\n[GUI] Layer 3+\n", drawn.Replace("\r", ""));
+                // A row without a Steam lobby is drawn without the badge.
+                UIServerBrowser.CurFilteredServerList.Add(new NetPublicServerInfo { name = "Direct", layer = 4 });
+                Assert.EndsWith("[GUI] Elsewhere\n[GUI] Layer 2\n[GUI] Server " + port + "\n[GUI] Layer 3+\n[GUI] Direct\n[GUI] Layer 4\n", game.Run("wait 2").Replace("\r", ""));
             }
             finally
             {

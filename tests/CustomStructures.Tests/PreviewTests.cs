@@ -77,6 +77,8 @@ namespace CustomStructures.Tests
             Publish(server, "broken", "Broken", "Eve", 99, @"{""width"":""x"",""layers"":[]}", ".ms2.json");
             Publish(server, "camp", "Camp", "Bob", 50, Camp);
             Publish(server, "tower", "Tower", "Alice", 10, Tower, ".ms2.json");
+            // An id that finds no sprite does not hide one found through another part of a later id.
+            Publish(server, "duo", "Duo", "Dan", 5, "StructureDefinitions[\"Duo\"] = new StructureDef {\n  EntityMap = new Dictionary<char, string> { {'1', \"xyz\"}, {'2', \"xyz_trader\"} },\n  Shape = new string[] { \"12\" }\n};");
             game.Host.Start();
             game.Run("startrun 1");
             game.Run("wait 2");
@@ -101,7 +103,7 @@ namespace CustomStructures.Tests
             try
             {
                 game.Run("structurebrowser");
-                AwaitStatus(game, "Showing 3 of 3 loaded structure(s).");
+                AwaitStatus(game, "Showing 4 of 4 loaded structure(s).");
                 game.Run("wait 10");
             }
             finally
@@ -115,6 +117,7 @@ namespace CustomStructures.Tests
             {
                 "D.F/.../..D AAA/.../... liquid 1:1 trader@1.75,2.5 r90 s2 scrapeater@0.5,1.5 s2 corpse@2.5,1.5 s2 trader@0.5,0.5 s2 corpse@1.5,1 s2",
                 ".../#../... .../AAA/..A liquid 1:0 scrapeater@1.5,1.5 s2 corpse3@2.5,1.5 s2 workbench@1,0.5 r45 s4",
+                ".../.../... .../.../... liquid  trader@1.5,0.5 s2",
             }, renders);
             var textures = Enumerable.Range(0, 3).Select(i => (Texture2D)ScreenInput.Find($"StructureCard_{i}/StructureImage", out _).GetComponent<RawImage>().texture).ToList();
             Assert.Equal(new[] { (256, 256), (255, 255), (255, 170) }, textures.Select(t => (t.width, t.height)));
@@ -124,8 +127,8 @@ namespace CustomStructures.Tests
             Assert.Contains("[MoreStructures] Preview fallback for 'broken': Code parse failed for entry 'broken'.", game.Output);
 
             var files = Directory.GetFiles(Path.Combine(game.Host.Root, "BepInEx", "cache", "MoreStructures", "PreviewCache")).Select(Path.GetFileName).OrderBy(f => f);
-            Assert.Equal(new[] { "camp", "tower" }, files.Select(f => f.Split('_')[4]));
-            Assert.All(files, f => Assert.Matches("^runtime_tiles_entities_v2_(camp|tower)_[0-9A-F]{8}\\.png$", f));
+            Assert.Equal(new[] { "camp", "duo", "tower" }, files.Select(f => f.Split('_')[4]));
+            Assert.All(files, f => Assert.Matches("^runtime_tiles_entities_v2_(camp|duo|tower)_[0-9A-F]{8}\\.png$", f));
         }
 
         [Fact]
@@ -166,6 +169,18 @@ namespace CustomStructures.Tests
             Assert.Contains("[MoreStructures] Preview fallback for 'hut': Tile palette is not ready yet.", game.Output);
             // The marker is not written to the cache.
             Assert.Equal(2, Directory.GetFiles(cache).Length);
+
+            // Once the palette is there, the hut renders when a card asks for it again (the enabled tower comes first).
+            var worldPrefab = new GameObject("WorldGeneration");
+            worldPrefab.SetActive(false);
+            worldPrefab.AddComponent<WorldGeneration>().tiles = new TileBase[] { null, ScriptableObject.CreateInstance<Tile>() };
+            Resources.StandInRegister("WorldGeneration", worldPrefab);
+            game.Run("wait 130");
+            game.Run("click StructureCard_1/Enable");
+            Assert.Equal("Installing 'Stone Tower'...", Status());
+            AwaitStatus(game, "Showing 2 of 2 loaded structure(s).");
+            game.Run("wait 10");
+            Assert.Equal(default, Preview(1).GetPixels32()[0]);
         }
     }
 }

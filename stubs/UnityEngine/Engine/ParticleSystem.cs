@@ -6,5 +6,8 @@ namespace UnityEngine
         public bool isPlaying { get; private set; }
 
         public void Play() => isPlaying = true;
+
+        /// <summary>Unity's overload beside Play(); a lookup by name alone finds both.</summary>
+        public void Play(bool withChildren) => isPlaying = true;
     }
 }
