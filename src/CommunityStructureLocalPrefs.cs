@@ -152,12 +152,12 @@ namespace Custom_Structures
         {
             // Only layers 0–11 are accepted. Shorter stored lists are padded with -1, so every
             // write stores exactly 12 values.
-            if (string.IsNullOrWhiteSpace(structureDefinitionName) || layer < 0 || layer >= 12)
+            if (string.IsNullOrWhiteSpace(structureDefinitionName) || layer < 0 || layer >= StructureLoader.MaxLayerCount)
                 return;
 
             int[] current = GetLayerSpawnOverrides(structureDefinitionName);
-            int[] values = new int[12];
-            for (int i = 0; i < 12; i++)
+            int[] values = new int[StructureLoader.MaxLayerCount];
+            for (int i = 0; i < StructureLoader.MaxLayerCount; i++)
                 values[i] = current != null && i < current.Length ? current[i] : -1;
             // A negative count clears this layer's override, and counts above 99 are capped.
             values[layer] = count < 0 ? -1 : Mathf.Min(count, MaxLayerSpawnCount);

@@ -353,22 +353,22 @@ internal class ConsoleScriptPatcher
                 if (args.Length < 2) throw new Exception("Usage: structurespawns <id> [<layer> <count|reset> | reset]");
                 var inputParts = args.Skip(1).ToList();
 
-                int? layerPage = null;
-                var layerCount = -1;
+                int? targetLayer = null;
+                var spawnCount = -1;
                 var resetAll = false;
                 var structureInput = string.Join(" ", inputParts);
 
                 var lastLayerToken = inputParts[^1];
                 var lastIsReset = string.Equals(lastLayerToken, "reset", StringComparison.OrdinalIgnoreCase);
                 if (inputParts.Count >= 3 &&
-                    int.TryParse(inputParts[^2], out var parsedPage) &&
-                    (lastIsReset || int.TryParse(lastLayerToken, out layerCount)) &&
+                    int.TryParse(inputParts[^2], out var parsedLayerNumber) &&
+                    (lastIsReset || int.TryParse(lastLayerToken, out spawnCount)) &&
                     TryResolveStructureId(string.Join(" ", inputParts.Take(inputParts.Count - 2)), out _))
                 {
-                    layerPage = parsedPage - 1;
+                    targetLayer = parsedLayerNumber - 1;
                     if (lastIsReset)
                     {
-                        layerCount = -1;
+                        spawnCount = -1;
                     }
                     structureInput = string.Join(" ", inputParts.Take(inputParts.Count - 2));
                 }
@@ -388,26 +388,26 @@ internal class ConsoleScriptPatcher
                 {
                     CommunityStructureLocalPrefs.ClearLayerSpawnOverrides(id);
                 }
-                else if (layerPage != null)
+                else if (targetLayer != null)
                 {
-                    var layerIndex = layerPage.Value;
-                    if (layerIndex < 0 || layerIndex >= 12)
+                    var layerIndex = targetLayer.Value;
+                    if (layerIndex < 0 || layerIndex >= StructureLoader.MaxLayerCount)
                     {
-                        throw new Exception($"Layer must be between 1 and {12}.");
+                        throw new Exception($"Layer must be between 1 and {StructureLoader.MaxLayerCount}.");
                     }
-                    if (layerCount > 99 || (layerCount < 0 && !lastIsReset))
+                    if (spawnCount > CommunityStructureLocalPrefs.MaxLayerSpawnCount || (spawnCount < 0 && !lastIsReset))
                     {
-                        throw new Exception($"Count must be between 0 and {99}.");
+                        throw new Exception($"Count must be between 0 and {CommunityStructureLocalPrefs.MaxLayerSpawnCount}.");
                     }
 
-                    CommunityStructureLocalPrefs.SetLayerSpawnOverride(id, layerIndex, layerCount);
+                    CommunityStructureLocalPrefs.SetLayerSpawnOverride(id, layerIndex, spawnCount);
                 }
 
                 StructureDef definition = null;
                 var definitionFound = WorldGenerationPatcher.StructureDefinitions.TryGetValue(id, out definition);
                 var definitionSpawnCounts = definitionFound ? definition?.SpawnCounts : null;
                 var values = new List<string>();
-                for (var i = 0; i < 12; i++)
+                for (var i = 0; i < StructureLoader.MaxLayerCount; i++)
                 {
                     var baseCount = CommunityStructureLocalPrefs.GetBaseSpawnCount(id, definitionSpawnCounts, i);
                     values.Add(CommunityStructureLocalPrefs.HasLayerSpawnOverride(id, i)
