@@ -237,7 +237,7 @@ namespace Custom_Structures
             int width = rows[0].Length;
             // Text rows run top-down but the grid is stored bottom-up. With 5 rows, text row 0
             // becomes worldY 4 and text row 4 becomes worldY 0.
-            int computedRows = height - 1;
+            int topWorldY = height - 1;
             bool hasEntityMap = entityMap != null && entityMap.Count > 0;
             bool hasCustomTileMap = customTileMap != null && customTileMap.Count > 0;
             bool hasLiquidMap = liquidMap != null && liquidMap.Count > 0;
@@ -295,7 +295,7 @@ namespace Custom_Structures
                         int linearIndex = y * width + x;
 
                         // Calculate world Y (from bottom up)
-                        int worldY = computedRows - y;
+                        int worldY = topWorldY - y;
 
                         string mappedEntityId = null;
                         bool isMappedEntity = hasEntityMap && entityMap.TryGetValue(c, out mappedEntityId);
@@ -308,12 +308,12 @@ namespace Custom_Structures
                         // array default 0, so they are cleared too.
                         int blockId = -1;
                         int liquidId = 0;
-                        bool isPlayerSpawn = c == '*';
+                        bool isItemSpawn = c == '*';
                         bool isObjectMarker = c == '0';
                         // Entity, spawn and object-marker cells take precedence over liquid,
                         // custom tile and block mappings for the same character. Liquids take
                         // precedence over custom tiles, and custom tiles over plain blocks.
-                        if (isMappedEntity || isPlayerSpawn || isObjectMarker)
+                        if (isMappedEntity || isItemSpawn || isObjectMarker)
                         {
                             // Ordinary tiles are reserved exclusively for visible structure geometry.
                             blockId = 0;
@@ -369,7 +369,7 @@ namespace Custom_Structures
                                 mergedEntityCustomProperties = new Dictionary<string, string>(objectCustomProperties);
                             }
                         }
-                        else if (isPlayerSpawn)
+                        else if (isItemSpawn)
                         {
                             // The result lists are reused across cells. ResolveAssignedItems
                             // clears them on each call.
@@ -554,8 +554,8 @@ namespace Custom_Structures
                 return;
             }
 
-            float offsetX = x;
-            float offsetY = worldY;
+            float entityX = x;
+            float entityY = worldY;
             float rotation = 0f;
             bool flipX = false;
             bool flipY = false;
@@ -568,8 +568,8 @@ namespace Custom_Structures
                 int key = worldY * structureWidth + x;
                 if (preciseByCell.TryGetValue(key, out EntityPrecisePos p))
                 {
-                    offsetX += p.OffsetX;
-                    offsetY += p.OffsetY;
+                    entityX += p.OffsetX;
+                    entityY += p.OffsetY;
                     rotation = p.Rotation;
                     flipX = p.FlipX;
                     flipY = p.FlipY;
@@ -598,8 +598,8 @@ namespace Custom_Structures
                 GridX = x,
                 GridY = worldY,
                 CustomProperties = resolvedCustomProperties,
-                X = offsetX,
-                Y = offsetY,
+                X = entityX,
+                Y = entityY,
                 Rotation = rotation,
                 FlipX = flipX,
                 FlipY = flipY,
@@ -615,11 +615,10 @@ namespace Custom_Structures
                 return fallback;
             }
 
-            const float defaultRotation = DefaultLifepodLightRotation;
             // A rotation of exactly 0 counts as unset and becomes the 180 default, pointing down.
             // A lightDirection property overrides both. Unknown direction names keep the resolved
             // value.
-            float resolved = Mathf.Approximately(fallback, 0f) ? defaultRotation : fallback;
+            float resolved = Mathf.Approximately(fallback, 0f) ? DefaultLifepodLightRotation : fallback;
 
             if (customProperties == null ||
                 !customProperties.TryGetValue("lightDirection", out string rawDirection) ||
@@ -883,7 +882,7 @@ namespace Custom_Structures
             // Colour is applied only when the string parses as an HTML colour. Size is at least 1.
             bool hasParsedColor = !string.IsNullOrWhiteSpace(note.Color) &&
                                   ParseHtmlColor(note.Color.Trim(), out parsedColor);
-            float fontSize = Mathf.Max(1f, (float)note.Size);
+            float fontSize = Mathf.Max(1f, note.Size);
 
             for (int i = 0; i < textComponents.Length; i++)
             {
@@ -909,13 +908,13 @@ namespace Custom_Structures
 
         private static bool ParseHtmlColor(string html, out Color color)
         {
-            object args = new object[] { html, null };
+            object[] args = new object[] { html, null };
             MethodInfo tryParse = ColorUtilityType.GetMethod("TryParseHtmlString", BindingFlags.Public | BindingFlags.Static);
             // MethodInfo.Invoke writes the out parameter back into the argument array, which is
             // where the colour is read from.
-            if (tryParse != null && (bool)tryParse.Invoke(null, (object[])args))
+            if (tryParse != null && (bool)tryParse.Invoke(null, args))
             {
-                color = (Color)((object[])args)[1];
+                color = (Color)args[1];
                 return true;
             }
 
@@ -1445,7 +1444,7 @@ namespace Custom_Structures
             // these defaults.
             if (LegacyDecorativeObjectIds.Contains(normalizedObjectId))
             {
-                BackgroundObjectDefinition denFallback = new BackgroundObjectDefinition
+                BackgroundObjectDefinition legacyDefinition = new BackgroundObjectDefinition
                 {
                     Id = normalizedObjectId,
                     SpritePath = string.Empty,
@@ -1458,7 +1457,7 @@ namespace Custom_Structures
                     Trigger = null,
                     Collider = null
                 };
-                MoreStructuresMpCompat.RegisterSpawnedObject(BackgroundObjectSpawner.TrySpawn(def, pos, denFallback));
+                MoreStructuresMpCompat.RegisterSpawnedObject(BackgroundObjectSpawner.TrySpawn(def, pos, legacyDefinition));
                 return;
             }
 
@@ -1728,7 +1727,7 @@ namespace Custom_Structures
                 {
                     return;
                 }
-                if (Vector2.Distance(__instance.body.transform.position, build.transform.position) >= LifepodLightIntensityMinPercent)
+                if (Vector2.Distance(__instance.body.transform.position, build.transform.position) >= 10f)
                 {
                     return;
                 }
@@ -2236,8 +2235,8 @@ namespace Custom_Structures
                         Vector3 halfHeight = climbable.transform.TransformVector(Vector3.up * (spriteRenderer.size.y * 0.5f));
                         climbable.points = new List<Vector2>
                         {
-                            (Vector2)(climbable.transform.position - halfHeight),
-                            (Vector2)(climbable.transform.position + halfHeight)
+                            climbable.transform.position - halfHeight,
+                            climbable.transform.position + halfHeight
                         };
                     }
                 }
@@ -2250,7 +2249,7 @@ namespace Custom_Structures
                 for (int p = 0; p < climbable.points.Count; p++)
                 {
                     Vector3 scaled = obj.transform.InverseTransformPoint(climbable.points[p]);
-                    climbable.points[p] = (Vector2)obj.transform.TransformPoint(new Vector3(scaled.x * scaleX, scaled.y * scaleY, scaled.z));
+                    climbable.points[p] = obj.transform.TransformPoint(new Vector3(scaled.x * scaleX, scaled.y * scaleY, scaled.z));
                 }
 
                 climbable.autoSet = false;
@@ -3467,7 +3466,7 @@ namespace Custom_Structures
                 // becomes a fraction, so 75 gives 0.75.
                 float condition = row.conditionPercent <= 0f
                     ? 1f
-                    : Mathf.Clamp(row.conditionPercent, 0f, LifepodLightIntensityMaxPercent) * 0.01f;
+                    : Mathf.Clamp(row.conditionPercent, 0f, 200f) * 0.01f;
                 float itemWeight;
                 // When the weight is known, reject items over the per-item limit
                 // or over the container's remaining load.
@@ -3533,7 +3532,7 @@ namespace Custom_Structures
                 return;
             }
 
-            List<GameObject> transformsToDestroy = new List<GameObject>();
+            List<GameObject> childrenToDestroy = new List<GameObject>();
             foreach (Transform child in container.transform)
             {
                 if (child == null)
@@ -3544,13 +3543,13 @@ namespace Custom_Structures
                 Item itemInChild;
                 if (child.TryGetComponent(out itemInChild))
                 {
-                    transformsToDestroy.Add(child.gameObject);
+                    childrenToDestroy.Add(child.gameObject);
                 }
             }
 
-            for (int i = 0; i < transformsToDestroy.Count; i++)
+            for (int i = 0; i < childrenToDestroy.Count; i++)
             {
-                UnityEngine.Object.Destroy(transformsToDestroy[i]);
+                UnityEngine.Object.Destroy(childrenToDestroy[i]);
             }
         }
 
