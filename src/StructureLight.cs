@@ -275,8 +275,8 @@ namespace Custom_Structures
                 return;
             }
             // A zone without an output is never created.
-            string command = StructureTriggerRuntime.Get(def.CustomProperties, "output");
-            if (command == null)
+            string output = StructureTriggerRuntime.Get(def.CustomProperties, "output");
+            if (output == null)
             {
                 return;
             }
@@ -288,7 +288,7 @@ namespace Custom_Structures
             }
             MoreStructuresMpCompat.MarkLocalObject(host);
             StructureActivationZone component = host.AddComponent<StructureActivationZone>();
-            component.output = command;
+            component.output = output;
             foreach (string option in (StructureTriggerRuntime.Get(def.CustomProperties, "options") ?? string.Empty).Split(new[] { ',', ' ', ';' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 if (string.Equals(option, "once", StringComparison.OrdinalIgnoreCase))

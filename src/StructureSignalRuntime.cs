@@ -431,12 +431,12 @@ namespace Custom_Structures
 
             if (normalizedAction == "moves shuttle")
             {
-                bool shuttleSimulating;
+                bool isOffset;
                 // A result is recorded only for shuttles that are not buildings, matching the
                 // filter in ApplyNetworkActionResult.
-                if (TryMoveShuttle(targetNode, out shuttleSimulating) && targetNode.GetComponent<BuildingEntity>() == null)
+                if (TryMoveShuttle(targetNode, out isOffset) && targetNode.GetComponent<BuildingEntity>() == null)
                 {
-                    RecordActionResult(targetNode, normalizedAction, shuttleSimulating);
+                    RecordActionResult(targetNode, normalizedAction, isOffset);
                 }
                 return;
             }
@@ -649,9 +649,9 @@ namespace Custom_Structures
                 for (int i = 0; i < buildings.Length; i++)
                 {
                     BuildingEntity building = buildings[i];
-                    bool applied;
+                    bool anyLightEnabled;
                     if (((Vector2)building.transform.position - targetPosition).sqrMagnitude < 0.01f &&
-                        TrySetLightState(building.gameObject, state, out applied))
+                        TrySetLightState(building.gameObject, state, out anyLightEnabled))
                     {
                         return true;
                     }
@@ -661,8 +661,8 @@ namespace Custom_Structures
             StructureSignalNode targetNode = FindNearestActionNode(normalizedAction, targetPosition);
             if (normalizedAction == "togglelight")
             {
-                bool applied;
-                return targetNode != null && TrySetLightState(targetNode, state, out applied);
+                bool anyLightEnabled;
+                return targetNode != null && TrySetLightState(targetNode, state, out anyLightEnabled);
             }
             if (normalizedAction == "activateturret")
             {
@@ -1427,8 +1427,8 @@ namespace Custom_Structures
 
             bool anyEnabled = AnyTargetLightEnabled(targetNode.gameObject);
             isEnabled = !anyEnabled;
-            bool appliedAny;
-            return TrySetLightState(targetNode, isEnabled, out appliedAny);
+            bool anyLightEnabled;
+            return TrySetLightState(targetNode, isEnabled, out anyLightEnabled);
         }
 
         private static bool TrySetLightState(StructureSignalNode targetNode, bool enabled, out bool anyLightEnabled)

@@ -333,8 +333,8 @@ namespace Custom_Structures
             foreach (PlacementInstance instance in targets)
             {
                 // Toggle from the current level.
-                bool cached = !instance.GetLevel(id);
-                instance.SetLevel(id, cached);
+                bool newLevel = !instance.GetLevel(id);
+                instance.SetLevel(id, newLevel);
                 // Loops over a copy so list changes during OnInput cannot break the loop. One
                 // failing node does not stop the others.
                 foreach (StructureTriggerNode node in instance.Nodes.ToArray())
@@ -345,7 +345,7 @@ namespace Custom_Structures
                     }
                     try
                     {
-                        node.Trigger.OnInput(node, id, cached);
+                        node.Trigger.OnInput(node, id, newLevel);
                     }
                     catch (Exception ex)
                     {
