@@ -234,8 +234,7 @@ namespace Custom_Structures {
             }
             EnsureInstalledEntriesCurrent();
             List<CommunityStructureEntry> merged = MergeInstalledEntriesFirst();
-            int effectiveCount = merged.Count;
-            int take = Math.Max(1, Math.Min(effectiveCount, count));
+            int take = Math.Max(1, Math.Min(merged.Count, count));
             return CommunityStructureCatalogFilter
                 .Apply(merged, trimmed, entry => IsEnabled(entry.Id, null))
                 .Take(take)
@@ -1774,12 +1773,12 @@ namespace Custom_Structures {
                 return string.Empty;
             }
 
-            int multiplierIndex = displayName.LastIndexOf('-');
-            if (multiplierIndex < 0 || multiplierIndex >= displayName.Length - 1) {
+            int hyphenIndex = displayName.LastIndexOf('-');
+            if (hyphenIndex < 0 || hyphenIndex >= displayName.Length - 1) {
                 return string.Empty;
             }
 
-            return displayName.Substring(multiplierIndex + 1).Trim();
+            return displayName.Substring(hyphenIndex + 1).Trim();
         }
 
         /// <summary>

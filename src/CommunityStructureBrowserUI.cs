@@ -232,8 +232,8 @@ namespace Custom_Structures
             {
                 RestoreGameTime();
                 _previewService?.Dispose();
-                SetExternalRaycastersEnabled(false);
-                SetExternalSelectablesEnabled(false);
+                SetExternalRaycastersSuppressed(false);
+                SetExternalSelectablesSuppressed(false);
             }
 
             private void Update()
@@ -263,8 +263,8 @@ namespace Custom_Structures
 
                 if (blockingMenuActive)
                 {
-                    SetExternalRaycastersEnabled(false);
-                    SetExternalSelectablesEnabled(false);
+                    SetExternalRaycastersSuppressed(false);
+                    SetExternalSelectablesSuppressed(false);
                     return;
                 }
 
@@ -304,8 +304,8 @@ namespace Custom_Structures
                 // toggled an outside raycaster off during close, the next open would be dead.
                 SetBrowserInteractable(true);
 
-                SetExternalRaycastersEnabled(Visible);
-                SetExternalSelectablesEnabled(Visible);
+                SetExternalRaycastersSuppressed(Visible);
+                SetExternalSelectablesSuppressed(Visible);
 
                 if (_inputBlocker != null)
                     _inputBlocker.SetActive(Visible);
@@ -349,8 +349,8 @@ namespace Custom_Structures
                 _loadingNextCatalogPage = false;
                 _searchApplyAtRealtime = -1f;
                 MainMenuStructureBrowserButton.SetClickActionEnabled(true);
-                SetExternalRaycastersEnabled(false);
-                SetExternalSelectablesEnabled(false);
+                SetExternalRaycastersSuppressed(false);
+                SetExternalSelectablesSuppressed(false);
                 _previewService?.Dispose();
                 _previewService = null;
                 if (_rootUi != null)
@@ -1618,7 +1618,7 @@ namespace Custom_Structures
                 blocker.raycastTarget = true;
             }
 
-            private void SetExternalRaycastersEnabled(bool browserVisible)
+            private void SetExternalRaycastersSuppressed(bool browserVisible)
             {
                 if (!browserVisible)
                 {
@@ -1676,7 +1676,7 @@ namespace Custom_Structures
             /// Does the same for Selectables: showing makes every active, interactable one outside
             /// the browser canvas non-interactable, and hiding restores exactly those.
             /// </summary>
-            private void SetExternalSelectablesEnabled(bool browserVisible)
+            private void SetExternalSelectablesSuppressed(bool browserVisible)
             {
                 if (!browserVisible)
                 {

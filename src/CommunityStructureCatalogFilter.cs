@@ -47,15 +47,15 @@ namespace Custom_Structures
             term = null;
             fieldWasExplicit = false;
 
-            foreach (SearchTerm rawTerm in ParseTerms(query))
+            foreach (SearchTerm parsedTerm in ParseTerms(query))
             {
-                string value = rawTerm.Value ?? string.Empty;
+                string value = parsedTerm.Value ?? string.Empty;
                 // Length is measured after trimming, so "by:ab" is skipped and a later term may be
                 // picked instead.
                 if (value.Length < RemoteSearchMinTermLength)
                     continue;
 
-                switch (rawTerm.Field)
+                switch (parsedTerm.Field)
                 {
                     case SearchField.Name:
                         field = RemoteSearchFieldName;

@@ -142,8 +142,7 @@ namespace Custom_Structures
                 metadata.ObjectCount = file.objectsByCell != null ? file.objectsByCell.Count : 0;
                 metadata.ItemCount = file.itemsByCell != null ? file.itemsByCell.Count : 0;
 
-                string[] previewRows = ResolvePreviewRowsFromLayers(file.layers, file.width, file.height);
-                metadata.PreviewRows = previewRows ?? Array.Empty<string>();
+                metadata.PreviewRows = ResolvePreviewRowsFromLayers(file.layers, file.width, file.height) ?? Array.Empty<string>();
                 // Each count is filled from the preview markers on its own, and only when it is
                 // zero or the dictionary was missing.
                 if (metadata.ObjectCount <= 0 || metadata.ItemCount <= 0)

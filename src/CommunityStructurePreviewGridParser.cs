@@ -430,10 +430,10 @@ namespace Custom_Structures
         {
             if (string.IsNullOrWhiteSpace(code) || widthHint <= 0) return null;
 
-            int token = code.IndexOf("PrecisePlacements", StringComparison.OrdinalIgnoreCase);
-            if (token < 0) return null;
+            int tokenIndex = code.IndexOf("PrecisePlacements", StringComparison.OrdinalIgnoreCase);
+            if (tokenIndex < 0) return null;
 
-            int start = code.IndexOf('{', token);
+            int start = code.IndexOf('{', tokenIndex);
             if (start < 0) return null;
             int end = FindMatchingBraceIndex(code, start);
             if (end <= start) return null;
@@ -669,12 +669,12 @@ namespace Custom_Structures
         {
             if (assignments == null || assignments.Count == 0) return null;
 
-            string scoped = string.IsNullOrWhiteSpace(activeLayerId)
+            string scopedKey = string.IsNullOrWhiteSpace(activeLayerId)
                 ? null
                 : string.Format("{0}:{1}", activeLayerId, index);
 
             T value;
-            if (!string.IsNullOrWhiteSpace(scoped) && assignments.TryGetValue(scoped, out value))
+            if (!string.IsNullOrWhiteSpace(scopedKey) && assignments.TryGetValue(scopedKey, out value))
                 return value;
 
             if (scopedIndices != null && scopedIndices.Contains(index)) return null;

@@ -414,9 +414,8 @@ namespace Custom_Structures
             {
                 remoteId = "<null>";
             }
-            string entryLabel = remoteId;
             string safeReason = string.IsNullOrWhiteSpace(reason) ? "Unknown runtime preview failure." : reason;
-            Debug.LogWarning("[MoreStructures] Preview fallback for '" + entryLabel + "': " + safeReason);
+            Debug.LogWarning("[MoreStructures] Preview fallback for '" + remoteId + "': " + safeReason);
         }
 
         private Texture2D BuildMarkerTexture(CommunityStructureMetadata metadata)

@@ -321,15 +321,15 @@ namespace Custom_Structures
                 var trimmed = value.Trim();
                 // The query and fragment are cut before path parsing, so "?v=2" stays out of the
                 // file name pieces.
-                int query = trimmed.IndexOf('?');
-                if (query >= 0)
+                int queryStart = trimmed.IndexOf('?');
+                if (queryStart >= 0)
                 {
-                    trimmed = trimmed.Substring(0, query);
+                    trimmed = trimmed.Substring(0, queryStart);
                 }
-                int hash = trimmed.IndexOf('#');
-                if (hash >= 0)
+                int fragmentStart = trimmed.IndexOf('#');
+                if (fragmentStart >= 0)
                 {
-                    trimmed = trimmed.Substring(0, hash);
+                    trimmed = trimmed.Substring(0, fragmentStart);
                 }
 
                 AddCandidate(candidates, trimmed);
@@ -342,10 +342,10 @@ namespace Custom_Structures
                     AddCandidate(candidates, segments[i]);
                 }
 
-                var normalizedTrimmedPath = Path.GetFileNameWithoutExtension(trimmed);
-                if (!string.IsNullOrWhiteSpace(normalizedTrimmedPath))
+                var fileNameWithoutExtension = Path.GetFileNameWithoutExtension(trimmed);
+                if (!string.IsNullOrWhiteSpace(fileNameWithoutExtension))
                 {
-                    var split = normalizedTrimmedPath.Split(new[] { '_', '-', ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                    var split = fileNameWithoutExtension.Split(new[] { '_', '-', ' ' }, StringSplitOptions.RemoveEmptyEntries);
                     for (int i = 0; i < split.Length; i++)
                     {
                         AddCandidate(candidates, split[i]);
