@@ -81,22 +81,22 @@ namespace Custom_Structures
                 return null;
             }
 
-            GameObject obj = UnityEngine.Object.Instantiate(template, pos, Quaternion.identity);
-            MoreStructuresMpCompat.MarkLocalObject(obj);
-            obj.name = "bgobj_" + definition.Id;
-            BackgroundObjectIdentity identity = obj.AddComponent<BackgroundObjectIdentity>();
+            GameObject spawned = UnityEngine.Object.Instantiate(template, pos, Quaternion.identity);
+            MoreStructuresMpCompat.MarkLocalObject(spawned);
+            spawned.name = "bgobj_" + definition.Id;
+            BackgroundObjectIdentity identity = spawned.AddComponent<BackgroundObjectIdentity>();
             identity.Id = definition.Id;
 
             // worldPositionStays keeps the spawn position when reparenting under the world grid.
             if (WorldGeneration.world?.worldGrid != null)
             {
-                obj.transform.SetParent(WorldGeneration.world.worldGrid.transform, true);
+                spawned.transform.SetParent(WorldGeneration.world.worldGrid.transform, true);
             }
 
-            SpriteRenderer renderer = obj.GetComponent<SpriteRenderer>();
+            SpriteRenderer renderer = spawned.GetComponent<SpriteRenderer>();
             if (renderer == null)
             {
-                renderer = obj.AddComponent<SpriteRenderer>();
+                renderer = spawned.AddComponent<SpriteRenderer>();
             }
 
             renderer.sprite = sprite;
@@ -106,18 +106,18 @@ namespace Custom_Structures
                 renderer.sortingLayerName = definition.SortingLayer;
             }
 
-            ApplyTransform(def, obj);
-            TryAttachSignalTrigger(definition, def, obj);
+            ApplyTransform(def, spawned);
+            TryAttachSignalTrigger(definition, def, spawned);
             // Mask colliders are added last. The interaction code reuses the first BoxCollider2D
             // it finds and overwrites its size and offset, so adding mask boxes earlier would
             // resize one of them.
-            TryAddMaskColliders(definition, obj, sprite);
+            TryAddMaskColliders(definition, spawned, sprite);
 
             // Clones come from an inactive template, so everything above runs on an inactive
             // object. Components added here get Awake only now, which lets
             // BackgroundObjectUseRelay find the binding that BindInteraction added.
-            obj.SetActive(true);
-            return obj;
+            spawned.SetActive(true);
+            return spawned;
         }
 
         /// <summary>
@@ -194,10 +194,9 @@ namespace Custom_Structures
             // Keys are trimmed and compared ignoring case, and blank keys or values are dropped.
             Dictionary<string, string> merged = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
-            StructureEntityDef source = entityDef;
-            if (source?.CustomProperties != null)
+            if (entityDef?.CustomProperties != null)
             {
-                foreach (KeyValuePair<string, string> kvp in source.CustomProperties)
+                foreach (KeyValuePair<string, string> kvp in entityDef.CustomProperties)
                 {
                     if (string.IsNullOrWhiteSpace(kvp.Key) || string.IsNullOrWhiteSpace(kvp.Value))
                     {
@@ -850,8 +849,7 @@ namespace Custom_Structures
 
                 for (int i = 0; i < rects.Count; i++)
                 {
-                    IntRect rect = rects[i];
-                    AddBoxCollider(obj, rect, pivotPx, ppu);
+                    AddBoxCollider(obj, rects[i], pivotPx, ppu);
                 }
             }
             finally

@@ -164,13 +164,13 @@ internal sealed class MainMenuStructureBrowserButtonRunner : MonoBehaviour
             newRect = newButtonObject.AddComponent<RectTransform>();
         }
 
-        var overlayImage = newButtonObject.GetComponent<Image>();
-        if (overlayImage == null)
+        var baseImage = newButtonObject.GetComponent<Image>();
+        if (baseImage == null)
         {
-            overlayImage = newButtonObject.AddComponent<Image>();
+            baseImage = newButtonObject.AddComponent<Image>();
         }
 
-        if (newRect == null || overlayImage == null)
+        if (newRect == null || baseImage == null)
         {
             return false;
         }
@@ -180,16 +180,16 @@ internal sealed class MainMenuStructureBrowserButtonRunner : MonoBehaviour
 
         ConfigureFullscreenRect(newRect);
 
-        overlayImage.sprite = baseSprite;
-        overlayImage.type = Image.Type.Simple;
-        overlayImage.color = Color.white;
-        overlayImage.preserveAspect = false;
+        baseImage.sprite = baseSprite;
+        baseImage.type = Image.Type.Simple;
+        baseImage.color = Color.white;
+        baseImage.preserveAspect = false;
         // Hover is found by polling the cursor against the click rect, so neither picture needs to
         // intercept clicks meant for other menu elements.
-        overlayImage.raycastTarget = false;
-        overlayImage.enabled = true;
-        overlayImage.canvasRenderer.SetAlpha(1f);
-        overlayImage.material = null;
+        baseImage.raycastTarget = false;
+        baseImage.enabled = true;
+        baseImage.canvasRenderer.SetAlpha(1f);
+        baseImage.material = null;
 
         var outlineImage = EnsureOutlineImage(newRect);
         outlineImage.sprite = outlineSprite;

@@ -21,7 +21,7 @@ internal static class MoreStructuresKrokMpPatch
     private static MethodInfo ensureNetworkRegistered;
     private static bool ensureLookupDone;
 
-    internal static void Initialize(ManualLogSource value) { logger = value; }
+    internal static void Initialize(ManualLogSource logSource) { logger = logSource; }
 
     /// <summary>
     /// Clears the cached lookup, so the next Register searches for the KrokMP method again.
@@ -80,7 +80,7 @@ internal static class MoreStructuresKrokMpPatch
             // AllowClientCheatCommands to be true.
             var rules = type.GetField("rules", BindingFlags.Public | BindingFlags.Static)?.GetValue(null);
             var rulesType = rules?.GetType();
-            var cheatsOn = rulesType?.GetField("sv_cheats")?.GetValue(rules) is bool value && value;
+            var cheatsOn = rulesType?.GetField("sv_cheats")?.GetValue(rules) is bool svCheats && svCheats;
             return cheatsOn
                 && rulesType.GetField("AllowClientCheatCommands")?.GetValue(rules) is bool allowClientCheats
                 && allowClientCheats;

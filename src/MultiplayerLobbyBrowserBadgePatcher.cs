@@ -267,7 +267,7 @@ internal static class MultiplayerLobbyBrowserBadgePatcher
 
             Type metadataType = metadata.GetType();
             PropertyInfo item = metadataType.GetProperty("Item");
-            return item?.GetValue(metadata, new object[] { MetadataKey }) is string value2 && value2 == "1";
+            return item?.GetValue(metadata, new object[] { MetadataKey }) is string indexedValue && indexedValue == "1";
         }
         catch
         {

@@ -1198,7 +1198,7 @@ namespace Custom_Structures
             bool visible = source.visible != false;
 
             char[] chars = new char[width * height];
-            for (int pendingIndex = 0; pendingIndex < chars.Length; pendingIndex++) chars[pendingIndex] = '.';
+            for (int i = 0; i < chars.Length; i++) chars[i] = '.';
 
             // rows[] takes precedence over data[] when both are present.
             if (source.rows != null && source.rows.Length > 0)
@@ -1224,8 +1224,7 @@ namespace Custom_Structures
                 int cellCount = Math.Min(chars.Length, source.data.Length);
                 for (int i = 0; i < cellCount; i++)
                 {
-                    char raw = ResolvePaletteChar(source.data[i]);
-                    chars[i] = raw;
+                    chars[i] = ResolvePaletteChar(source.data[i]);
                 }
             }
             else
