@@ -307,7 +307,7 @@ internal sealed class MainMenuStructureBrowserButtonRunner : MonoBehaviour
             clickRect = clickObject.AddComponent<RectTransform>();
         }
 
-        ConfigureClickableRectFromSpriteAlpha(clickRect, boundsSprite);
+        ConfigureClickableRect(clickRect, boundsSprite);
 
         return clickRect;
     }
@@ -407,7 +407,7 @@ internal sealed class MainMenuStructureBrowserButtonRunner : MonoBehaviour
     /// <summary>
     /// The click area always uses the fixed fallback anchors.
     /// </summary>
-    private void ConfigureClickableRectFromSpriteAlpha(RectTransform clickRect, Sprite boundsSprite)
+    private void ConfigureClickableRect(RectTransform clickRect, Sprite boundsSprite)
     {
         if (clickRect == null)
         {
