@@ -1063,7 +1063,6 @@ namespace Custom_Structures
         /// </summary>
         private static void ExtractWallNotesFromObjectAssignments(ref Dictionary<int, string> objectAssignmentsByCell, Dictionary<int, Dictionary<string, string>> objectCustomPropertiesByCell, List<EntityPrecisePos> precisePositions, int width, int height, string filename, ref List<WallNoteDef> wallNotes)
         {
-            if ((objectAssignmentsByCell == null || objectAssignmentsByCell.Count == 0) && wallNotes == null) return;
             if (width <= 0 || height <= 0) return;
 
             var notedCells = new HashSet<int>();
@@ -1087,8 +1086,10 @@ namespace Custom_Structures
                 }
             }
 
+            if (objectAssignmentsByCell == null || objectAssignmentsByCell.Count == 0) return;
+
             var cellsToRemove = new List<int>();
-            foreach (KeyValuePair<int, string> pair in objectAssignmentsByCell ?? new Dictionary<int, string>())
+            foreach (KeyValuePair<int, string> pair in objectAssignmentsByCell)
             {
                 string objectId = pair.Value?.Trim();
                 if (string.IsNullOrWhiteSpace(objectId)) continue;
@@ -1144,7 +1145,7 @@ namespace Custom_Structures
             for (int i = 0; i < cellsToRemove.Count; i++) objectAssignmentsByCell.Remove(cellsToRemove[i]);
             // The reference is set to null so the definition carries null rather than an empty
             // map. The same ref parameter lets this method create wallNotes when none were given.
-            if (objectAssignmentsByCell?.Count == 0) objectAssignmentsByCell = null;
+            if (objectAssignmentsByCell.Count == 0) objectAssignmentsByCell = null;
         }
 
         /// <summary>
